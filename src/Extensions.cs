@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Resto.Front.Api.FoodCardPlugin.Enums;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using System;

@@ -28,27 +28,6 @@ namespace Resto.Front.Api.FoodCardPlugin
         private static Dictionary<Guid, List<FoodCardData>> orderCards = new Dictionary<Guid, List<FoodCardData>>();
 
         /// <summary>
-        /// Shape of data.json. Either part may be missing, and RestoreCards then keeps the current
-        /// in-memory map for that part.
-        /// </summary>
-        private class Storage
-        {
-            public Dictionary<Guid, GatewayOrderState> Orders { get; set; }
-            public Dictionary<Guid, List<FoodCardData>> OrderCards { get; set; }
-        }
-
-        /// <summary>
-        /// Состояние одного заказа в бонусном шлюзе: было ли проведение по нему выполнено успешно.
-        ///   Paid     — заказ успешно проведён в шлюзе.
-        ///   Refunded — возврат по заказу в шлюзе выполнен успешно.
-        /// </summary>
-        private class GatewayOrderState
-        {
-            public bool Paid { get; set; }
-            public bool Refunded { get; set; }
-        }
-
-        /// <summary>
         /// The card text is sent as Base64 of its UTF-8 bytes, and a null card throws before any
         /// request. On an error Send yields a plain ResponseBase, so the return value is null and
         /// only resp carries status and msg.

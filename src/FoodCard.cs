@@ -17,6 +17,7 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.FoodCardPlugin.Models;
 using Resto.Front.Api.Plugins.Common.Logger;
+using static Resto.Front.Api.FoodCardPlugin.FoodCard2;
 
 namespace Resto.Front.Api.FoodCardPlugin {
     public static class FoodCard {
@@ -33,6 +34,27 @@ namespace Resto.Front.Api.FoodCardPlugin {
         /// </summary>
         private static Dictionary<Guid, GatewayOrderState> orders = new Dictionary<Guid, GatewayOrderState>();
         private static Dictionary<Guid, List<FoodCardData>> orderCards = new Dictionary<Guid, List<FoodCardData>>();
+
+        /// <summary>
+        /// Shape of data.json. Either part may be missing, and RestoreCards then keeps the current
+        /// in-memory map for that part.
+        /// </summary>
+        private class Storage
+        {
+            public Dictionary<Guid, GatewayOrderState> Orders { get; set; }
+            public Dictionary<Guid, List<FoodCardData>> OrderCards { get; set; }
+        }
+
+        /// <summary>
+        /// Состояние одного заказа в бонусном шлюзе: было ли проведение по нему выполнено успешно.
+        ///   Paid     — заказ успешно проведён в шлюзе.
+        ///   Refunded — возврат по заказу в шлюзе выполнен успешно.
+        /// </summary>
+        private class GatewayOrderState
+        {
+            public bool Paid { get; set; }
+            public bool Refunded { get; set; }
+        }
 
         /// <summary>Читает данные карты с идентификатора из FoodCard: владельца, типы операций, баланс и бонусы</summary>
         public static FoodCardData ReadIdentifier(string cardNumber, out string error) {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using Resto.Front.Api.FoodCardPlugin.Logger;
 using Resto.Front.Api.FoodCardPlugin.Properties;
 
 namespace Resto.Front.Api.FoodCardPlugin
@@ -363,6 +362,11 @@ namespace Resto.Front.Api.FoodCardPlugin
                 NullValueHandling = NullValueHandling.Ignore
             });
             return Send(path, jsonR, out error, out network_error);
+        }
+
+        public static string Send(string path, string request_string, out string error, out bool network_error)
+        {
+            return FoodCardClient2.Send(path, request_string, out error, out network_error);
         }
     }
 }

@@ -15,6 +15,7 @@ using System.Threading;
 using Newtonsoft.Json;
 using Resto.Front.Api.FoodCardPlugin.Models;
 using Resto.Front.Api.FoodCardPlugin.Properties;
+using static Resto.Front.Api.FoodCardPlugin.FoodCard2;
 using IPluginLogger = Resto.Front.Api.Plugins.Common.Logger.PluginLogger;
 
 namespace Resto.Front.Api.FoodCardPlugin
@@ -320,6 +321,25 @@ namespace Resto.Front.Api.FoodCardPlugin
 				// network error.
 				return null;
 			}
+		}
+
+		/// <summary>
+		/// The provider's error body carries respText; a body that is not such JSON
+		/// is taken as the text itself, and an empty one gives the HTTP status.
+		/// </summary>
+		public static string ParseProviderError(string text, int httpStatus)
+		{
+			try
+			{
+				var body = JsonConvert.DeserializeObject<PostOrderResponse>(text);
+				if (!string.IsNullOrWhiteSpace(body?.respText))
+					return body.respText;
+			}
+			catch (JsonException)
+			{
+			}
+
+			return string.IsNullOrWhiteSpace(text) ? $"HTTP {httpStatus}" : text.Trim();
 		}
 	}
 }

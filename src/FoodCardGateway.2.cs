@@ -453,12 +453,5 @@ namespace Resto.Front.Api.FoodCardPlugin
     {
       return (payment?.AdditionalData as ExternalPaymentItemAdditionalData)?.CustomData;
     }
-
-    internal sealed class PaymentResult
-    {
-      public string PrintInfo {get; set;}
-
-      public string ScreenInfo {get; set;}
-    }
   }
 }

@@ -18,6 +18,7 @@ using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.FoodCardPlugin.Models;
 using Resto.Front.Api.Plugins.Common.Logger;
 using Resto.Front.Api.UI;
+using static Resto.Front.Api.FoodCardPlugin.FoodCard2;
 
 namespace Resto.Front.Api.FoodCardPlugin
 {
@@ -364,10 +365,10 @@ namespace Resto.Front.Api.FoodCardPlugin
         /// The gateway status decides the path: REFUNDED or PART_REFUNDED only sets the local flag,
         /// CREATED or CANCELLED returns with nothing to reverse, and any other status goes on to
         /// RefundOrder. When the status call fails, a locally paid order is still refunded; an
-        /// unpaid one is skipped if ignoreIfMissing is set and otherwise throws with the status
+        /// unpaid one is skipped if useSimpleVoid is set and otherwise throws with the status
         /// error.
         /// </summary>
-        internal static void Refund(Guid orderId, IReceiptPrinter printer, bool ignoreIfMissing)
+        internal static void Refund(Guid orderId, IReceiptPrinter printer, bool useSimpleVoid)
         {
             lock (Sync)
             {
@@ -396,7 +397,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 }
                 else if (!FoodCard.IsPaid(orderId))
                 {
-                    if (ignoreIfMissing)
+                    if (useSimpleVoid)
                     {
                         return;
                     }
@@ -757,6 +758,22 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
 
             viewManager.ShowOkPopup("FoodCard", text, "OK");
+        }
+
+        internal sealed class PaymentResult
+        {
+            public string PrintInfo { get; set; }
+
+            public string ScreenInfo { get; set; }
+        }
+
+        internal sealed class OrderSyncResult
+        {
+            public PostOrderResponse Response { get; set; }
+
+            public bool ServerUnavailable { get; set; }
+
+            public string Error { get; set; }
         }
     }
 }

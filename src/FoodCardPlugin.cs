@@ -20,6 +20,8 @@ using Resto.Front.Api.Plugins.Common.Helpers;
 using Resto.Front.Api.Plugins.Common.Logger;
 using Resto.Front.Api.UI;
 using Settings = Resto.Front.Api.FoodCardPlugin.Properties.Settings;
+using static Resto.Front.Api.FoodCardPlugin.Extensions;
+using static Resto.Front.Api.FoodCardPlugin.FoodCard2;
 
 namespace Resto.Front.Api.FoodCardPlugin
 {
@@ -100,6 +102,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 
 		private void PaymentScreenUpdated((IPaymentScreenUpdatedContext, IViewManager) tuple)
 		{
+			FoodCardPaymentProcessor.EnforcePaymentSum(tuple.Item1, tuple.Item2, PluginContext.Operations);
 		}
 
 		private string Payment((string, string, int, Guid) ctx)
@@ -311,7 +314,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 					return null;
 
 				_logger.InfoOrder("Print", orderId);
-				var result = FoodCardGateway.Execute(PluginContext.Operations.GetOrderById(orderId));
+				var result = FoodCardGateway.Execute(PluginContext.Operations.GetOrderById(orderId), null, 0M, null, null);
 				if (!string.IsNullOrEmpty(result.PrintInfo))
 					return new CashCheque { AfterCheque = new XElement("doc", result.PrintInfo) };
 			}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Resto.Front.Api.FoodCardPlugin.Enums;
 
 namespace Resto.Front.Api.FoodCardPlugin
 {
@@ -35,6 +36,8 @@ namespace Resto.Front.Api.FoodCardPlugin
         public OperationType type { get; set; }
     }
 
+    namespace Enums
+    {
     //type	integer($int32)
     //Тип операции(5-оплата, 7-начисление бонусов, 0 - возврат)
     public enum OperationType { 
@@ -46,6 +49,9 @@ namespace Resto.Front.Api.FoodCardPlugin
         Cashless = 3,
         Enrollment = 7,
         Deduct = 5,
-        FoodCard = 18
+        FoodCard = 18,
+        PaymentByCash = Cash,
+        PaymentByCard = Cashless
+    }
     }
 }

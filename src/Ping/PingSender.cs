@@ -2,6 +2,7 @@ using System;
 using Resto.Front.Api.FoodCardPlugin.Models;
 using Resto.Front.Api.Plugins.Common.Helpers;
 using Resto.Front.Api.Plugins.Common.Logger;
+using static Resto.Front.Api.FoodCardPlugin.FoodCard2;
 
 namespace Resto.Front.Api.FoodCardPlugin.Ping
 {
