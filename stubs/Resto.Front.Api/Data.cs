@@ -226,8 +226,7 @@ namespace Resto.Front.Api.Data.View
 
     public enum InputDialogTypes
     {
-        Number,
-        String
+        Number
     }
 
     public class ExtendedInputDialogSettings
