@@ -16,7 +16,7 @@ namespace FrontHost
     public sealed class Front : IDisposable
     {
         private const string Help =
-            "order <товар>:<цена>[x<кол-во>] ... | show | button | screen | update | add cash|card|foodcard [сумма] | del <N> | edit <N> <сумма>\n" +
+            "order <товар>:<цена>[x<кол-во>] ... | show | button | screen | update | add cash|card|foodcard [сумма] [pre] | del <N> | edit <N> <сумма>\n" +
             "pay | cheque | return [noorder|silent] | cancel [silent] | paysilent | checkin <json> | payment <json> ($order - текущий заказ) | quit";
 
         private readonly TextWriter output;
@@ -76,7 +76,11 @@ namespace FrontHost
                 case "button": Terminal.PressButton(CurrentOrder, 0); break;
                 case "screen": Terminal.OpenPaymentScreen(CurrentOrder); Show(); break;
                 case "update": Terminal.UpdatePaymentScreen(); Show(); break;
-                case "add": Terminal.AddPayment(CurrentOrder, TypeOf(words[0]), words.Length > 1 ? Number(words[1]) : null); Show(); break;
+                case "add":
+                    var sum = words.Skip(1).FirstOrDefault(w => w != "pre");
+                    Terminal.AddPayment(CurrentOrder, TypeOf(words[0]), sum == null ? null : Number(sum), words.Contains("pre"));
+                    Show();
+                    break;
                 case "del": Terminal.DeletePayment(CurrentOrder, Payment(words[0]).Id); Show(); break;
                 case "edit":
                     if (!Terminal.EditPaymentSum(CurrentOrder, Payment(words[0]).Id, Number(words[1])))

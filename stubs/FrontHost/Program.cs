@@ -1,4 +1,5 @@
-// The terminal's part that loads the plug-in: FrontHost [data folder] [log file].
+// Stand-in for the terminal program: loads the plug-in and runs the cashier's typed commands.
+// FrontHost [data folder] [log file].
 using System;
 using System.IO;
 using FrontHost;

@@ -48,6 +48,8 @@ namespace Resto.Front.Api.Host
         public decimal? MinSum { get; set; }
         public decimal? MaxSum { get; set; }
         public PaymentStatus Status { get; set; }
+        /// <summary>Added by the cashier as preliminary: its payment system is asked before its sum is edited.</summary>
+        public bool IsPreliminary { get; set; }
 
         public PaymentItem Copy() => (PaymentItem)MemberwiseClone();
     }

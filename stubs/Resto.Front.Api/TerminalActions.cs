@@ -62,7 +62,7 @@ namespace Resto.Front.Api.Host
         /// the given sum or what is left to pay, and the payment system is told it was added.
         /// Returns null when the cashier cancelled.
         /// </summary>
-        public IPaymentItem AddPayment(Guid orderId, IPaymentType type, decimal? sum = null)
+        public IPaymentItem AddPayment(Guid orderId, IPaymentType type, decimal? sum = null, bool preliminary = false)
         {
             var processor = ProcessorOf(type);
             try
@@ -77,6 +77,7 @@ namespace Resto.Front.Api.Host
             var order = GetOrderById(orderId);
             var left = Math.Max(0, order.ResultSum - order.Payments.Where(p => p.IsActive()).Sum(p => p.Sum));
             var item = AddPaymentItem(sum ?? left, null, type, order, GetCredentials());
+            lock (sync) LiveOrder(orderId).PaymentList.First(p => p.Id == item.Id).IsPreliminary = preliminary;
             var added = GetOrderById(orderId);
             processor?.OnPaymentAdded(added, added.Payments.First(p => p.Id == item.Id), Cashier, this, Printer, ViewManager, null);
             UpdatePaymentScreen();
@@ -90,13 +91,16 @@ namespace Resto.Front.Api.Host
             UpdatePaymentScreen();
         }
 
-        /// <summary>The cashier types a new sum; a payment system may refuse the edit.</summary>
+        /// <summary>
+        /// The cashier types a new sum on the payment screen; a payment system is asked first only
+        /// for a preliminary line and may refuse the edit. The open payment screen is then updated.
+        /// </summary>
         public bool EditPaymentSum(Guid orderId, Guid paymentId, decimal sum)
         {
             var order = GetOrderById(orderId);
-            var item = order.Payments.First(p => p.Id == paymentId);
+            var item = (PaymentItem)order.Payments.First(p => p.Id == paymentId);
             var processor = ProcessorOf(item.Type);
-            if (processor != null && !processor.OnPreliminaryPaymentEditing(order, item, Cashier, this, Printer, ViewManager, null))
+            if (item.IsPreliminary && processor != null && !processor.OnPreliminaryPaymentEditing(order, item, Cashier, this, Printer, ViewManager, null))
                 return false;
             ChangePaymentItemSum(sum, 0, sum, item, order, GetCredentials());
             UpdatePaymentScreen();

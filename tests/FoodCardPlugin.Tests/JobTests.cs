@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.FoodCardPlugin;
 using Xunit;
 
 namespace FoodCardPlugin.Tests
@@ -58,7 +59,7 @@ namespace FoodCardPlugin.Tests
             s.Run("return");
             Assert.Equal(1500m, s.Service.FindCard("1001").balance);
             var log = s.ServiceLog.ToString();
-            Assert.True(log.IndexOf("order/status") < log.IndexOf("order/refund"));
+            Assert.InRange(log.IndexOf("order/status"), 0, log.IndexOf("order/refund"));
         }
 
         [Fact]
@@ -76,9 +77,8 @@ namespace FoodCardPlugin.Tests
         public void PaymentScreenUpdated_PutsFoodCardSumBackToCards()
         {
             using var s = new Session();
-            s.Run("order soup:300", "button", "1", "1", "1003", "200", "screen");
-            ChangeFoodCardSum(s, 50);
-            s.Run("update");
+            var shown = s.Run("order soup:300", "button", "1", "1", "1003", "200", "screen", "edit 1 50");
+            Assert.Contains(FoodCardPaymentProcessor.SumEditingMessage, shown);
             Assert.Equal(new[] { 200m }, s.FoodCardSums);
         }
 
@@ -86,10 +86,8 @@ namespace FoodCardPlugin.Tests
         public void BeforeDoCheque_StopsChequeOnSumMismatch()
         {
             using var s = new Session();
-            s.Run("order soup:300", "button", "1", "1", "1003", "200", "screen", "add cash");
-            ChangeFoodCardSum(s, 50);
-            var shown = s.Run("cheque");
-            Assert.Contains("Ошибка:", shown);
+            var shown = s.Run("order soup:300", "button", "1", "1", "1003", "200", "edit 1 50", "cheque");
+            Assert.Contains("Ошибка: Сумма оплаты FoodCard 50.00 не совпадает с суммой карт со списанием в заказе 200.00.", shown);
             Assert.NotEqual(OrderStatus.Closed, s.Order.Status);
             Assert.Equal(200m, s.Service.FindCard("1003").balance);
         }
@@ -145,12 +143,6 @@ namespace FoodCardPlugin.Tests
             var saved = File.ReadAllText(Path.Combine(s.DataFolder, "data.json"));
             Assert.Contains("\"" + paid + "\":{\"Paid\":true", saved);
             Assert.Contains("\"" + s.Front.CurrentOrder + "\":[{\"Card\":\"1001\"", saved);
-        }
-
-        internal static void ChangeFoodCardSum(Session s, decimal sum)
-        {
-            var item = s.Order.Payments.First(p => p.Type.Name == "FoodCard");
-            s.Front.Terminal.ChangePaymentItemSum(sum, 0, sum, item, s.Order, s.Front.Terminal.GetCredentials());
         }
     }
 }

@@ -26,7 +26,7 @@ namespace FoodCardPlugin.Tests
         public void PaymentLine_SumEditRefused_DeleteDropsCards_SilentPayRefused()
         {
             using var s = new Session();
-            var shown = s.Run("order soup:300", "button", "1", "1", "1003", "200", "screen", "edit 1 100", "paysilent");
+            var shown = s.Run("order soup:300", "add foodcard pre", "1", "1003", "200", "n", "edit 1 100", "paysilent");
             Assert.Contains("Изменение суммы отклонено", shown);
             Assert.Contains("Оплата без участия кассира не поддерживается", shown);
             Assert.Equal(new[] { 200m }, s.FoodCardSums);
@@ -38,7 +38,7 @@ namespace FoodCardPlugin.Tests
         public void Pay_WrongConfirmCodeTwiceFails_ResentCodeIsAccepted()
         {
             using var s = new Session();
-            var shown = s.Run("order soup:300", "button", "1", "1", "1002", "200", "screen", "pay", "1", "1111", "1", "2222");
+            var shown = s.Run("order soup:300", "button", "1", "1", "1002", "200", "screen", "pay", "1", "!code:1002", "1", "!code:1002");
             Assert.Contains("Ошибка: Неверный код подтверждения", shown);
             Assert.Equal(500m, s.Service.FindCard("1002").balance);
             shown = s.Run("pay", "2", "1", "code:1002");
@@ -69,6 +69,10 @@ namespace FoodCardPlugin.Tests
             using var restarted = CardService.FromFolder(AppContext.BaseDirectory, s.ServiceLog);
             restarted.Start();
             Assert.Contains("Ошибка: Заказ", s.Run("return"));
+            // The emergency cancel (useSimpleVoid) skips only an order the plug-in has not paid: this one is refunded again.
+            var logged = s.ServiceLog.ToString().Length;
+            Assert.Contains("Ошибка: Заказ", s.Run("cancel"));
+            Assert.Contains("order/refund", s.ServiceLog.ToString().Substring(logged));
         }
 
         [Fact]

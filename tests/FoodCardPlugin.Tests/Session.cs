@@ -82,7 +82,7 @@ namespace FoodCardPlugin.Tests
             }
         }
 
-        /// <summary>The cashier's lines; "code:N" types the confirm code the service issued for card N.</summary>
+        /// <summary>The cashier's lines; "code:N" types the confirm code the service issued for card N, "!code:N" another code.</summary>
         private sealed class Script : TextReader
         {
             private readonly CardService service;
@@ -96,7 +96,10 @@ namespace FoodCardPlugin.Tests
                 if (Lines.Count == 0)
                     return null;
                 var line = Lines.Dequeue();
-                return line.StartsWith("code:") ? service.PendingCode(line.Substring(5)) : line;
+                if (!line.TrimStart('!').StartsWith("code:"))
+                    return line;
+                var code = service.PendingCode(line.Substring(line.IndexOf(':') + 1));
+                return line.StartsWith("!") ? (int.Parse(code) % 9999 + 1).ToString() : code;
             }
         }
     }
