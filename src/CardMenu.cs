@@ -307,7 +307,7 @@ namespace Resto.Front.Api.FoodCardPlugin {
 
                 if (result is CardInputDialogResult) {
                     var card = (CardInputDialogResult) result;
-                    _logger.Info("Card input: fulltrack " + card.FullCardTrack + ", track2 " + card.Track2 + ", track3 " + card.Track3, "ReadCard");
+                    _logger.Info("Card input: track2 length " + (card.Track2 ?? "").Length, "ReadCard");
                     cardNumber = card.Track2;
                 }
                 if (result is NumberInputDialogResult) cardNumber = ((NumberInputDialogResult) result).Number.ToString();

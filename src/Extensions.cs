@@ -46,12 +46,11 @@ namespace Resto.Front.Api.FoodCardPlugin
         {
             try
             {
-                // An order with no tables or guests throws here, and the whole order info becomes
-                // null.
+                // An order with no tables or guests is sent with table 0 and no guest.
                 return new Order
                 {
-                    table = order.Tables.FirstOrDefault().Number,
-                    guest = order.Guests.FirstOrDefault().Name,
+                    table = order.Tables.FirstOrDefault()?.Number ?? 0,
+                    guest = order.Guests.FirstOrDefault()?.Name,
                     id = order.Id,
                     number = order.Number,
                     total_sum = order.ResultSum,
@@ -70,8 +69,8 @@ namespace Resto.Front.Api.FoodCardPlugin
             List<OrderItem> list = new List<OrderItem>();
             foreach (var item in items)
             {
-                // Only product items are sent. Other root item kinds are skipped.
-                if(item is IOrderProductItem)
+                // Only product items that are not deleted are sent. Other root item kinds are skipped.
+                if(item is IOrderProductItem && !item.Deleted)
                 {
                     var x = item as IOrderProductItem;
                     OrderItem orderItem = new OrderItem();

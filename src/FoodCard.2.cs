@@ -334,7 +334,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 _logger.Info(url, nameof(Send));
                 _logger.Info(json_r, nameof(Send));
 
-                var client = new WebClient
+                using var client = new WebClient
                 {
                     Encoding = Encoding.UTF8,
                     Headers = { "Content-Type:application/json" }
@@ -356,15 +356,21 @@ namespace Resto.Front.Api.FoodCardPlugin
             catch (WebException e)
             {
                 // An HTTP error that has a body is parsed as ResponseBase, so the gateway's own
-                // status and msg reach the caller. Without a body, status is the exception
-                // HResult.
+                // status and msg reach the caller. Without a body, or with one that is not JSON,
+                // status is the exception HResult.
                 var stream = e.Response?.GetResponseStream();
                 if (stream != null)
                 {
                     var st = new StreamReader(stream);
                     var json_res = st.ReadToEnd();
                     _logger.Error("Error on request '" + method + "': " + json_res, null, nameof(Send));
-                    return JsonConvert.DeserializeObject<ResponseBase>(json_res);
+                    try
+                    {
+                        return JsonConvert.DeserializeObject<ResponseBase>(json_res);
+                    }
+                    catch (JsonException)
+                    {
+                    }
                 }
 
                 return new ResponseBase()

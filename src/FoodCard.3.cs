@@ -121,7 +121,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 var req = Settings.Default.server + method;
                 PluginContext.Log.Info(req);
 
-                WebClient client = new WebClient();
+                using WebClient client = new WebClient();
                 client.Encoding = Encoding.UTF8;
                 client.Headers.Add("Content-Type:application/json");
                 string response = client.UploadString(req, request_json);
@@ -149,10 +149,16 @@ namespace Resto.Front.Api.FoodCardPlugin
                         PluginContext.Log.Error(errText);
                         // An HTTP error body is read as the base type, so the callers' casts give
                         // null.
-                        return JsonConvert.DeserializeObject<ResponseBase>(errText);
+                        try
+                        {
+                            return JsonConvert.DeserializeObject<ResponseBase>(errText);
+                        }
+                        catch (JsonException)
+                        {
+                        }
                     }
                 }
-                // With no response body, status holds the HResult.
+                // With no response body, or one that is not JSON, status holds the HResult.
                 return new ResponseBase { status = ex.HResult.ToString(), msg = ex.Message };
             }
 

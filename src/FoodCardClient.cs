@@ -111,7 +111,14 @@ namespace Resto.Front.Api.FoodCardPlugin
 						throw;
 					}
 					_logger.Warn("WebException response: " + text, null);
-					return JsonConvert.DeserializeObject<ResponseBase>(text);
+					try
+					{
+						return JsonConvert.DeserializeObject<ResponseBase>(text);
+					}
+					catch (JsonException)
+					{
+						return new ResponseBase() { status = webEx.HResult.ToString(), msg = webEx.Message };
+					}
 				}
 			}
 			catch (Exception ex)

@@ -397,12 +397,12 @@ namespace Resto.Front.Api.FoodCardPlugin
         }
         ResendConfirmCode(orderId, identifierBase64, viewManager);
       }
-      var entered = viewManager.ShowInputDialog(question, InputDialogTypes.Number, null, null, null) as NumberInputDialogResult;
-      if (entered == null)
+      var entered = viewManager.ShowKeyboard(question, string.Empty, false, int.MaxValue, false, false, null, null);
+      if (string.IsNullOrWhiteSpace(entered))
       {
         throw new PaymentActionFailedException("Не введен код подтверждения", false);
       }
-      return entered.Number.ToString();
+      return entered.Trim();
     }
 
     private static void ResendConfirmCode(Guid orderId, string identifierBase64, IViewManager viewManager)

@@ -237,6 +237,12 @@ namespace Resto.Front.Api.FoodCardPlugin
 
             lock (Sync)
             {
+                // Execute may have paid the order while this call waited for the lock.
+                if (FoodCard.IsPaid(order.Id))
+                {
+                    return result;
+                }
+
                 try
                 {
                     // No current payment and no current card, so stored payment sums and only the
@@ -716,11 +722,11 @@ namespace Resto.Front.Api.FoodCardPlugin
                 ResendConfirmCode(orderId, identifierBase64, viewManager);
             }
 
-            // Only a NumberInputDialogResult is accepted, and its number is sent back as text; any
-            // other result throws.
-            if (viewManager.ShowInputDialog(displayText, InputDialogTypes.Number) is NumberInputDialogResult code)
+            // The code is typed as text, so a leading zero stays; an empty entry throws.
+            var code = viewManager.ShowKeyboard(displayText, string.Empty, false, int.MaxValue, false, false, null, null);
+            if (!string.IsNullOrWhiteSpace(code))
             {
-                return code.Number.ToString();
+                return code.Trim();
             }
 
             throw new PaymentActionFailedException("Не введен код подтверждения");

@@ -156,7 +156,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 					return JsonConvert.SerializeObject(new { error = true, error_message = "" });
 				}
 				PluginContext.Operations.ChangePaymentItemSum(request.sum, 0m, request.sum, fooditem, order,
-					PluginContext.Operations.AuthenticateByPin("YOUR_PIN"));
+					PluginContext.Operations.AuthenticateByPin(Settings.Default.pin));
 				return JsonConvert.SerializeObject(new { error = false });
 			}
 			catch (Exception ex)
@@ -189,7 +189,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 				throw new PaymentActionFailedException($"{error ?? "Карта не найдена"}", false);
 			}
 			PluginContext.Operations.AddPaymentItem(0, new ExternalPaymentItemAdditionalData { CustomData = card.ToXml() }, PaymentType,
-				PluginContext.Operations.GetOrderById(request.orderId), PluginContext.Operations.AuthenticateByPin("YOUR_PIN"));
+				PluginContext.Operations.GetOrderById(request.orderId), PluginContext.Operations.AuthenticateByPin(Settings.Default.pin));
 			return new
 			{
 				client = new

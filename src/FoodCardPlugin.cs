@@ -127,7 +127,8 @@ namespace Resto.Front.Api.FoodCardPlugin
 					if (!FoodCardPaymentProcessor.AddExternalCard(request.orderId, foodCard, out var cardError))
 						return JsonConvert.SerializeObject(new { error = true, error_message = cardError });
 
-					FoodCardPaymentProcessor.SetExternalWriteOff(request.orderId, request.identifier, request.sum, out _);
+					if (!FoodCardPaymentProcessor.SetExternalWriteOff(request.orderId, request.identifier, request.sum, out _))
+						return JsonConvert.SerializeObject(new { error = true, error_message = "" });
 				}
 
 				return JsonConvert.SerializeObject(new { error = false });
@@ -409,8 +410,8 @@ namespace Resto.Front.Api.FoodCardPlugin
 			{
 				return new Order
 				{
-					table = order.Tables.FirstOrDefault().Number,
-					guest = order.Guests.FirstOrDefault().Name,
+					table = order.Tables.FirstOrDefault()?.Number ?? 0,
+					guest = order.Guests.FirstOrDefault()?.Name,
 					id = order.Id,
 					number = order.Number,
 					total_sum = order.ResultSum,
@@ -428,7 +429,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 		{
 			var r = new List<OrderItem>();
 			foreach (var i in items)
-				if (i is IOrderProductItem)
+				if (i is IOrderProductItem && !i.Deleted)
 				{
 					var op = i as IOrderProductItem;
 					var o = new OrderItem();

@@ -132,8 +132,8 @@ namespace Resto.Front.Api.FoodCardPlugin
 			{
 				return new Order()
 				{
-					table = order.Tables.FirstOrDefault().Number,
-					guest = order.Guests.FirstOrDefault().Name,
+					table = order.Tables.FirstOrDefault()?.Number ?? 0,
+					guest = order.Guests.FirstOrDefault()?.Name,
 					id = order.Id,
 					number = order.Number,
 					total_sum = order.ResultSum,
@@ -152,7 +152,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 			List<OrderItem> list = new List<OrderItem>();
 			foreach (var item in items)
 			{
-				if (item is IOrderProductItem)
+				if (item is IOrderProductItem && !item.Deleted)
 				{
 					var orderProduct = item as IOrderProductItem;
 					OrderItem orderItem = new OrderItem();

@@ -40,13 +40,15 @@ namespace Resto.Front.Api.FoodCardPlugin
             // With no active payment type for this plugin, nothing is tracked.
             if (PaymentType != null)
             {
-                // An order is tracked from the first update that carries the payment type and is
-                // never removed, so every later update without it raises the event again.
+                // An order is tracked from the first update that carries the payment type until
+                // an update without it raises the event once.
                 if (Orders.Contains(value.Id))
                 {
                     // Comparing with false means a null Payments list raises nothing.
                     if (value.Payments?.Any(a => a.Type.Id == PaymentType.Id) == false)
                     {
+                        lock (lock_order)
+                            Orders.Remove(value.Id);
                         OnPaymentTypeDeleted?.Invoke(this, new EventArgs<IOrder>(value));
                     }
                 }

@@ -34,6 +34,10 @@ namespace Resto.Front.Api.FoodCardPlugin
 			{
 				if (Orders.Contains(value.Id) && value.Payments?.Any((IPaymentItem a) => a.Type.Id == PaymentType.Id) == false)
 				{
+					lock (lock_order)
+					{
+						Orders.Remove(value.Id);
+					}
 					OnPaymentTypeDeleted(this, new EventArgs<IOrder>(value));
 				}
 				if (!Orders.Contains(value.Id) && value.Payments?.Any((IPaymentItem a) => a.Type.Id == PaymentType.Id) == true)

@@ -31,6 +31,17 @@ namespace Resto.Front.Api.FoodCardPlugin.Properties
 
 		[ApplicationScopedSetting]
 		[DebuggerNonUserCode]
+		[DefaultSettingValue("YOUR_PIN")]
+		public string pin
+		{
+			get
+			{
+				return (string)this["pin"];
+			}
+		}
+
+		[ApplicationScopedSetting]
+		[DebuggerNonUserCode]
 		[DefaultSettingValue("YOUR_AUTH_TOKEN")]
 		public string authToken
 		{

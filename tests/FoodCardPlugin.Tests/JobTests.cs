@@ -47,6 +47,9 @@ namespace FoodCardPlugin.Tests
             Assert.Equal(new[] { 150m }, s.FoodCardSums);
             s.Run("button", "2", "3");
             Assert.Empty(s.FoodCardSums);
+            s.Run("button", "1", "2", "card:1001", "1", "100");
+            Assert.Equal(new[] { 100m }, s.FoodCardSums);
+            Assert.DoesNotContain(s.Log.ToString().Split('\n'), line => line.Contains("ReadCard") && line.Contains("1001"));
         }
 
         [Fact]
@@ -110,6 +113,7 @@ namespace FoodCardPlugin.Tests
             Assert.Equal(300m, (decimal)checkin["balance"]["bonus"]);
             Assert.Contains("{\"error\":false}", s.Run("payment {\"identifier\":\"1003\",\"orderId\":\"$order\",\"sum\":100}"));
             Assert.Equal(new[] { 100m }, s.FoodCardSums);
+            Assert.Contains("\"error\":true", s.Run("order tea:100", "payment {\"identifier\":\"2001\",\"orderId\":\"$order\",\"sum\":100}"));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // The rules, branches and error paths the jobs rest on.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -46,6 +47,26 @@ namespace FoodCardPlugin.Tests
             Assert.Contains("Карта 1002: списано 200.00, остаток 300.00", shown);
         }
 
+        [Fact]
+        public void Pay_ConfirmCodeKeepsLeadingZero()
+        {
+            var card = "{\"holder\":\"Тест\",\"currencyBalance\":500,\"balanceAvailable\":true,\"paymentAvailable\":true}";
+            using var gateway = new FakeGateway((path, n, request) => path switch
+            {
+                "identifier-info" => (200, card),
+                "order" => (200, "{\"respCode\":1,\"paymentDetails\":[{\"identifierBase64\":\"NTAwMQ==\",\"status\":1}]}"),
+                "order/commit" => (200, request.Contains("\"confirmCode\":\"0123\"") ? "{\"respCode\":0}" : "{\"respCode\":3,\"respText\":\"Отказ\"}"),
+                _ => (200, "{}"),
+            });
+            Session.WithSetting("server", "http://localhost:5089/", () =>
+            {
+                using var s = new Session();
+                var shown = s.Run("order soup:300", "button", "1", "1", "5001", "100", "screen", "pay", "1", "0123");
+                Assert.DoesNotContain("Ошибка:", shown);
+                Assert.Contains("1. FoodCard 100.00 Processed", shown);
+            });
+        }
+
         [Theory]
         [InlineData("return noorder")]
         [InlineData("return silent")]
@@ -79,7 +100,7 @@ namespace FoodCardPlugin.Tests
         public void Client_RetriesTransientFailures_ButNeverCommitOrRefund()
         {
             var card = "{\"holder\":\"Тест\",\"currencyBalance\":500,\"balanceAvailable\":true,\"paymentAvailable\":true}";
-            using var gateway = new FakeGateway((path, n) => path switch
+            using var gateway = new FakeGateway((path, n, request) => path switch
             {
                 "identifier-info" => n <= 2 ? (503, "") : (200, card),
                 "order" => (200, "{\"respCode\":0,\"paymentDetails\":[{\"identifierBase64\":\"NTAwMQ==\",\"status\":0}]}"),
@@ -108,7 +129,7 @@ namespace FoodCardPlugin.Tests
         [InlineData("", "HTTP 400")]
         public void Client_ParsesProviderErrorBody(string body, string message)
         {
-            using var gateway = new FakeGateway((path, n) => path == "identifier-info" ? (400, body) : (200, "{}"));
+            using var gateway = new FakeGateway((path, n, request) => path == "identifier-info" ? (400, body) : (200, "{}"));
             Session.WithSetting("server", "http://localhost:5089/", () =>
             {
                 using var s = new Session();
@@ -117,13 +138,13 @@ namespace FoodCardPlugin.Tests
             });
         }
 
-        /// <summary>Answers the plug-in's requests on localhost:5089 as the test says and counts them by path.</summary>
+        /// <summary>Answers the plug-in's requests on localhost:5089 as the test says from the path, count and body, and counts them by path.</summary>
         private sealed class FakeGateway : IDisposable
         {
             private readonly HttpListener listener = new HttpListener();
             private readonly Dictionary<string, int> counts = new Dictionary<string, int>();
 
-            public FakeGateway(Func<string, int, (int, string)> answer)
+            public FakeGateway(Func<string, int, string, (int, string)> answer)
             {
                 listener.Prefixes.Add("http://localhost:5089/");
                 listener.Start();
@@ -138,7 +159,7 @@ namespace FoodCardPlugin.Tests
                             int n;
                             lock (counts)
                                 counts[path] = n = Count(path) + 1;
-                            var (status, body) = answer(path, n);
+                            var (status, body) = answer(path, n, new StreamReader(context.Request.InputStream).ReadToEnd());
                             var bytes = Encoding.UTF8.GetBytes(body);
                             context.Response.StatusCode = status;
                             context.Response.OutputStream.Write(bytes, 0, bytes.Length);

@@ -25,7 +25,7 @@ namespace FoodCardPlugin.Tests
             Service = CardService.FromFolder(AppContext.BaseDirectory, ServiceLog);
             Service.Start();
             script = new Script(Service);
-            Front = Front.Start(script, Output, DataFolder, TextWriter.Null);
+            Front = Front.Start(script, Output, DataFolder, Log);
         }
 
         public string DataFolder { get; }
@@ -35,6 +35,8 @@ namespace FoodCardPlugin.Tests
         public StringWriter ServiceLog { get; } = new StringWriter();
 
         public StringWriter Output { get; } = new StringWriter();
+
+        public StringWriter Log { get; } = new StringWriter();
 
         public Front Front { get; }
 
