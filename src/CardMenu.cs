@@ -307,7 +307,7 @@ namespace Resto.Front.Api.FoodCardPlugin {
 
                 if (result is CardInputDialogResult) {
                     var card = (CardInputDialogResult) result;
-                    _logger.Info("Card input: track2 length " + (card.Track2 ?? "").Length, "ReadCard");
+                    _logger.Info("Card input: track2 length " + (card.Track2 ?? "").Length);
                     cardNumber = card.Track2;
                 }
                 if (result is NumberInputDialogResult) cardNumber = ((NumberInputDialogResult) result).Number.ToString();

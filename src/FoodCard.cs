@@ -68,7 +68,7 @@ namespace Resto.Front.Api.FoodCardPlugin {
             int statusCode;
             IdentifierInfoResponse response = FoodCardClient2.IdentifierInfo(new IdentifierInfoRequest { identifierBase64 = identifierBase64 }, out error, out statusCode);
             if (response == null) {
-                _logger.Warn(string.Format("Identifier info failed for card '{0}': HTTP {1}, {2}", cardNumber, statusCode, error ?? "<empty>"), null);
+                _logger.Warn(string.Format("Identifier info failed for card '{0}': HTTP {1}, {2}", cardNumber, statusCode, error ?? "<empty>"));
                 error = statusCode == 404
                     ? "Карта '" + cardNumber + "' не найдена в FoodCard"
                     : "Карта '" + cardNumber + "' недоступна: " + (string.IsNullOrEmpty(error) ? string.Format("ошибка сервиса FoodCard (HTTP {0})", statusCode) : error);

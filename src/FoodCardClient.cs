@@ -110,7 +110,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 						// handle exceptions raised inside this catch block.
 						throw;
 					}
-					_logger.Warn("WebException response: " + text, null);
+					_logger.Warn("WebException response: " + text);
 					try
 					{
 						return JsonConvert.DeserializeObject<ResponseBase>(text);

@@ -169,7 +169,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 					{
 						_logger.Warn(attemptsLeft > 1
 							? $"Request '{path}' failed after {attempt} attempts. Last error: {result.ErrorType}"
-							: $"Request '{path}' failed and is not retried. Last error: {result.ErrorType}", null);
+							: $"Request '{path}' failed and is not retried. Last error: {result.ErrorType}");
 					}
 					else if (attempt > 1 && result.Body != null)
 					{
@@ -226,7 +226,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 			// provider error whose text is in Error.
 			if (result.HttpStatus > 0)
 			{
-				_logger.Warn("WebException response: " + result.Error, null);
+				_logger.Warn("WebException response: " + result.Error);
 			}
 
 			if (result.Exception is WebException)

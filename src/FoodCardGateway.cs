@@ -109,7 +109,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                     if (attempt == 1 && IsConfirmCodeProblem(failText))
                     {
                         // A rejected confirmation code gets one more round: the order is sent again and a new code is asked.
-                        _logger.WarnOrder("Confirm code was not accepted, order will be synchronized again: " + failText, order, nameof(Execute));
+                        _logger.WarnOrder("Confirm code was not accepted, order will be synchronized again: " + failText, order);
                     }
                     else
                     {
@@ -124,7 +124,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 // the same order waits and then returns early instead of paying twice.
                 FoodCard.MarkPaid(order.Id);
                 FoodCard.ForgetOrder(order.Id);
-                _logger.InfoOrder("Payment success", order, nameof(Execute));
+                _logger.InfoOrder("Payment success", order);
                 // Both a non-OK detail text and the gateway's screenInfo can raise separate
                 // notifications.
                 ShowGatewayWarning(paid, order);
@@ -250,7 +250,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                     var request = BuildOrderRequest(order, null, decimal.Zero, null);
                     if (request.paymentDetails.Count == 0)
                     {
-                        _logger.InfoOrder("Order recalculation skipped: no payments to send", order, nameof(Recalculate));
+                        _logger.InfoOrder("Order recalculation skipped: no payments to send", order);
                         return result;
                     }
 
@@ -261,24 +261,23 @@ namespace Resto.Front.Api.FoodCardPlugin
                     result.Error = error;
                     if (result.Response == null)
                     {
-                        _logger.WarnOrder("Order recalculation on gateway failed: " + (error ?? "<empty>"), order, nameof(Recalculate));
+                        _logger.WarnOrder("Order recalculation on gateway failed: " + (error ?? "<empty>"), order);
                     }
                     else if (result.Response.respCode == 0 || result.Response.respCode == 1)
                     {
-                        _logger.InfoOrder("Order recalculated on gateway", order, nameof(Recalculate));
+                        _logger.InfoOrder("Order recalculated on gateway", order);
                     }
                     else
                     {
                         _logger.WarnOrder(
                             "Order recalculation on gateway failed: " + (result.Response.respText ?? "<empty>"),
-                            order,
-                            nameof(Recalculate));
+                            order);
                     }
                 }
                 catch (Exception ex)
                 {
                     result.Error = ex.Message;
-                    _logger.WarnOrder("Order recalculation on gateway failed", order, ex, nameof(Recalculate));
+                    _logger.WarnOrder("Order recalculation on gateway failed", order, ex);
                 }
 
                 return result;
@@ -363,7 +362,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 return;
             }
 
-            _logger.InfoOrder("Gateway warning: " + text, order, nameof(ShowGatewayWarning));
+            _logger.InfoOrder("Gateway warning: " + text, order);
             PluginContext.Operations.AddNotificationMessage(text, "FoodCard");
         }
 
@@ -427,7 +426,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 
                 FoodCard.MarkRefunded(orderId);
                 FoodCard.ForgetOrder(orderId);
-                _logger.InfoOrder("Refund success: " + refund.respText, orderId, nameof(Refund));
+                _logger.InfoOrder("Refund success: " + refund.respText, orderId);
                 if (!string.IsNullOrEmpty(refund.screenInfo))
                 {
                     PluginContext.Operations.AddNotificationMessage(refund.screenInfo, "FoodCard");

@@ -141,7 +141,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 // Used for logging only. OnPaymentAdded recomputes the total from the stored
                 // cards.
                 var added = cards.Where(c => !c.Accrue).Sum(c => c.WriteOffAmount);
-                _logger.InfoOrder($"Cards stored for payment: {cards.Count}, write-off {added}", orderId, "CollectData");
+                _logger.InfoOrder($"Cards stored for payment: {cards.Count}, write-off {added}", orderId);
             }
             catch (PaymentActionCancelledException)
             {
@@ -151,12 +151,12 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
             catch (PaymentActionFailedException ex)
             {
-                _logger.ErrorOrder(ex.Message, orderId, "CollectData");
+                _logger.ErrorOrder(ex.Message, orderId);
                 throw;
             }
             catch (Exception ex)
             {
-                _logger.ErrorOrder("Error on collect data", orderId, ex, "CollectData");
+                _logger.ErrorOrder("Error on collect data", orderId, ex);
                 // Any other exception is wrapped as a payment failure with forceCloseTerminal set
                 // to false, so the terminal reports the error and keeps running.
                 throw new PaymentActionFailedException(ex.Message, forceCloseTerminal: false);
@@ -177,7 +177,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             {
                 // Errors are logged and swallowed. Because this runs in a finally block, a failed
                 // save cannot replace the exception coming out of CollectCards.
-                _logger.ErrorOrder("Error on save collected cards", orderId, ex, "SaveCollectedCards");
+                _logger.ErrorOrder("Error on save collected cards", orderId, ex);
             }
         }
 
@@ -204,7 +204,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 }
                 catch (PaymentActionFailedException ex)
                 {
-                    _logger.WarnOrder("Card is not read: " + ex.Message, orderId, "CollectCards");
+                    _logger.WarnOrder("Card is not read: " + ex.Message, orderId);
                     viewManager.ShowOkPopup(PaymentSystemKeyName, ex.Message);
                     // A failed read is shown and the loop asks again, so one bad swipe does not
                     // lose the cards already collected.
@@ -217,7 +217,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 // session.
                 if (cards.Any(c => SameCard(c, card)) || IsCardAlreadyAdded(orderId, card))
                 {
-                    _logger.WarnOrder("Card is not added: card is already added to order", orderId, "CollectCards");
+                    _logger.WarnOrder("Card is not added: card is already added to order", orderId);
                     viewManager.ShowOkPopup(PaymentSystemKeyName, CardAlreadyAddedMessage);
                     continue;
                 }
@@ -233,7 +233,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                     // same session is caught before anything is saved.
                     if (HasOtherAccrualCard(orderId, card, cards))
                     {
-                        _logger.WarnOrder("Accrual card is not added: order already has an accrual card", orderId, "CollectCards");
+                        _logger.WarnOrder("Accrual card is not added: order already has an accrual card", orderId);
                         viewManager.ShowOkPopup(PaymentSystemKeyName, SingleAccrualCardMessage);
                         continue;
                     }
@@ -242,7 +242,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                     // saves nothing. The list is saved later by SaveCollectedCards in CollectData.
                     RememberAccrual(orderId, card);
                     cards.Add(card);
-                    _logger.InfoOrder($"Card '{card.Card}' added for bonus accrual", orderId, "CollectCards");
+                    _logger.InfoOrder($"Card '{card.Card}' added for bonus accrual", orderId);
                 }
                 else
                 {
@@ -273,7 +273,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                     card.PaymentId = Guid.NewGuid().ToString();
                     card.SetWriteOff(required.Value);
                     cards.Add(card);
-                    _logger.InfoOrder($"Card '{card.Card}' write-off {card.WriteOffAmount}, bonuses {card.BonusWriteOff}", orderId, "CollectCards");
+                    _logger.InfoOrder($"Card '{card.Card}' write-off {card.WriteOffAmount}, bonuses {card.BonusWriteOff}", orderId);
                 }
 
                 // После добавления карты спрашивают про следующую; если остаток по заказу пустой — не спрашивают
@@ -378,7 +378,7 @@ namespace Resto.Front.Api.FoodCardPlugin
         {
             if (orderId is null) return;
 
-            _logger.InfoOrder($"EmergencyCancelPayment on sum {sum}", orderId, "EmergencyCancelPayment");
+            _logger.InfoOrder($"EmergencyCancelPayment on sum {sum}", orderId);
 
             FoodCardGateway.Refund(orderId.Value, printer, useSimpleVoid: true);
         }
@@ -409,11 +409,11 @@ namespace Resto.Front.Api.FoodCardPlugin
             {
                 // Сумма оплаты FoodCard всегда равна сумме списаний с карт
                 SetPaymentSum(paymentItem, order.Id, totalWriteOff, operationService);
-                _logger.InfoOrder($"FoodCard payment locked to {totalWriteOff}", order, "OnPaymentAdded");
+                _logger.InfoOrder($"FoodCard payment locked to {totalWriteOff}", order);
             }
             catch (Exception ex)
             {
-                _logger.ErrorOrder("Error on add payment", order, ex, "OnPaymentAdded");
+                _logger.ErrorOrder("Error on add payment", order, ex);
                 // A failure is reported as a terminal error message and not rethrown. The line
                 // then keeps whatever sum it had.
                 PluginContext.Operations.AddErrorMessage(ex.Message, PaymentSystemKeyName);
@@ -443,13 +443,13 @@ namespace Resto.Front.Api.FoodCardPlugin
             FrontApi.UI.IViewManager viewManager,
             IPaymentDataContext context)
         {
-            _logger.InfoOrderCallerOnly(order, "OnPaymentDeleting");
+            _logger.InfoOrderCallerOnly(order);
             // While the plugin itself is changing the sum, the write-off cards must stay, because
             // the line is about to be re-added from them.
             if (IsSumChanging)
             {
                 // Удаление запущено пересчетом оплаты по картам
-                _logger.InfoOrder("Payment deleted by cards reconciliation", order, "OnPaymentDeleting");
+                _logger.InfoOrder("Payment deleted by cards reconciliation", order);
                 return;
             }
 
@@ -471,11 +471,11 @@ namespace Resto.Front.Api.FoodCardPlugin
                 if (writeOff.Count == 0) return;
 
                 FoodCard.ReplaceOrderCards(order.Id, cards.Where(c => c.Accrue).ToList());
-                _logger.InfoOrder($"Removed {writeOff.Count} write-off cards on payment deletion", order, "RemoveWriteOffCards");
+                _logger.InfoOrder($"Removed {writeOff.Count} write-off cards on payment deletion", order);
             }
             catch (Exception ex)
             {
-                _logger.ErrorOrder("Error on remove write-off cards on payment deletion", order.Id, ex, "RemoveWriteOffCards");
+                _logger.ErrorOrder("Error on remove write-off cards on payment deletion", order.Id, ex);
             }
         }
 
@@ -497,13 +497,13 @@ namespace Resto.Front.Api.FoodCardPlugin
             {
                 if (sum == 0)
                 {
-                    _logger.InfoOrder($"Delete type '{payment.Type.Name}'", order, "SetPaymentSum");
+                    _logger.InfoOrder($"Delete type '{payment.Type.Name}'", order);
                     var s = operations.CreateEditSession();
                     s.DeletePaymentItem(payment, order);
                     operations.SubmitChanges(s, credentials);
                     return;
                 }
-                _logger.InfoOrder($"Change type '{payment.Type.Name}'", order, "SetPaymentSum");
+                _logger.InfoOrder($"Change type '{payment.Type.Name}'", order);
                 // Making sum, min and max equal keeps the line from moving outside that one value.
                 ChangePaymentSum(operations, orderId, payment, sum, sum, sum);
                 return;
@@ -511,7 +511,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 
             if (sum == 0) return;
 
-            _logger.InfoOrder($"Add type '{paymentItem.Type.Name}'", order, "SetPaymentSum");
+            _logger.InfoOrder($"Add type '{paymentItem.Type.Name}'", order);
             var ses = operations.CreateEditSession();
             // The new line is added and pinned within the same session, and both changes are
             // submitted once.
@@ -528,11 +528,11 @@ namespace Resto.Front.Api.FoodCardPlugin
         /// </summary>
         private static void ChangePaymentSum(IOperationService operations, Guid orderId, IPaymentItem payment, decimal sum, decimal min, decimal max)
         {
-            _logger.Info($"ChangePaymentSum sum={sum} min={min} max={max}", "ChangePaymentSum");
+            _logger.Info($"ChangePaymentSum sum={sum} min={min} max={max}");
             // Both callers pass min = max = sum, for which this changes nothing. It only widens
             // bounds that do not contain the sum.
             NormalizePaymentBounds(sum, ref min, ref max);
-            _logger.Info($"ChangePaymentSum after normalized sum={sum} min={min} max={max}", "ChangePaymentSum");
+            _logger.Info($"ChangePaymentSum after normalized sum={sum} min={min} max={max}");
             var credentials = CredentialsHelper.GetCredentials();
             var order = operations.GetOrderById(orderId);
             var findPayment = order.Payments.FirstOrDefault(p => p.Id == payment.Id);
@@ -550,7 +550,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 if (keptSum > findPayment.MaxSum.Value) keptSum = findPayment.MaxSum.Value;
                 var keptMinSum = findPayment.MinSum ?? keptSum;
                 if (keptMinSum > keptSum) keptMinSum = keptSum;
-                _logger.Info($"ChangePaymentSum1 kept={keptSum} keptMin={keptMinSum} max={max}", "ChangePaymentSum");
+                _logger.Info($"ChangePaymentSum1 kept={keptSum} keptMin={keptMinSum} max={max}");
                 operations.ChangePaymentItemSum(keptSum, keptMinSum, max, findPayment, order, credentials);
 
                 // The order is fetched again so the next step reads the bounds set by this call.
@@ -568,7 +568,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 if (keptMaxSum < max) keptMaxSum = max;
                 var keptSum = findPayment.Sum;
                 if (keptSum > keptMaxSum) keptSum = keptMaxSum;
-                _logger.Info($"ChangePaymentSum2 kept={keptSum} keptMin={min} max={keptMaxSum}", "ChangePaymentSum");
+                _logger.Info($"ChangePaymentSum2 kept={keptSum} keptMin={min} max={keptMaxSum}");
                 operations.ChangePaymentItemSum(keptSum, min, keptMaxSum, findPayment, order, credentials);
 
                 order = operations.GetOrderById(orderId);
@@ -581,7 +581,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             if (findPayment.Sum == sum && findPayment.MinSum == min && findPayment.MaxSum == max)
                 return;
 
-            _logger.Info($"ChangePaymentSum3 kept={sum} keptMin={min} max={max}", "ChangePaymentSum");
+            _logger.Info($"ChangePaymentSum3 kept={sum} keptMin={min} max={max}");
             operations.ChangePaymentItemSum(sum, min, max, findPayment, order, credentials);
         }
 
@@ -615,7 +615,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
             catch (Exception ex)
             {
-                _logger.ErrorOrder("Error on show sum editing warning", order, ex, "OnPreliminaryPaymentEditing");
+                _logger.ErrorOrder("Error on show sum editing warning", order, ex);
             }
 
             // Возвращает false: сумма этой оплаты не редактируется напрямую, карты задают ее.
@@ -647,7 +647,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             FrontApi.UI.IViewManager viewManager,
             IPaymentDataContext context)
         {
-            _logger.InfoOrder($"Pay on sum {sum}", order, "Pay");
+            _logger.InfoOrder($"Pay on sum {sum}", order);
 
             try
             {
@@ -670,14 +670,14 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
             catch (PaymentActionFailedException ex)
             {
-                _logger.ErrorOrder(ex.Message, order, "Pay");
+                _logger.ErrorOrder(ex.Message, order);
                 // Payment failures are logged and rethrown unchanged. Any other exception is
                 // wrapped below as a non-fatal failure.
                 throw;
             }
             catch (Exception ex)
             {
-                _logger.ErrorOrder("Error on pay", order, ex, "Pay");
+                _logger.ErrorOrder("Error on pay", order, ex);
                 throw new PaymentActionFailedException(ex.Message, forceCloseTerminal: false);
             }
         }
@@ -798,7 +798,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             if (orderId is null)
                 throw new PaymentActionFailedException("Возврат без заказа не поддерживается", forceCloseTerminal: false);
 
-            _logger.InfoOrder($"ReturnPayment on sum {sum}", orderId, "ReturnPayment");
+            _logger.InfoOrder($"ReturnPayment on sum {sum}", orderId);
 
             try
             {
@@ -812,7 +812,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
             catch (Exception ex)
             {
-                _logger.ErrorOrder("Error on return payment", orderId, ex, "ReturnPayment");
+                _logger.ErrorOrder("Error on return payment", orderId, ex);
                 throw new PaymentActionFailedException(ex.Message, forceCloseTerminal: false);
             }
         }
@@ -829,7 +829,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             if (orderId is null)
                 throw new PaymentActionFailedException("Возврат без заказа не поддерживается", forceCloseTerminal: false);
 
-            _logger.InfoOrder($"ReturnPaymentWithoutOrder on sum {sum}", orderId, "ReturnPaymentWithoutOrder");
+            _logger.InfoOrder($"ReturnPaymentWithoutOrder on sum {sum}", orderId);
 
             // Unlike ReturnPayment, exceptions from the gateway propagate here unwrapped.
             FoodCardGateway.Refund(orderId.Value, printer, useSimpleVoid: false);
@@ -848,7 +848,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             if (orderId is null)
                 throw new PaymentActionFailedException("Возврат без заказа не поддерживается", forceCloseTerminal: false);
 
-            _logger.InfoOrder($"ReturnPaymentSilently on sum {sum}", orderId, "ReturnPaymentSilently");
+            _logger.InfoOrder($"ReturnPaymentSilently on sum {sum}", orderId);
 
             // Exceptions from the gateway propagate here unwrapped as well.
             FoodCardGateway.Refund(orderId.Value, printer, useSimpleVoid: false);
@@ -864,7 +864,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             IReceiptPrinter printer,
             IPaymentDataContext context)
         {
-            _logger.InfoOrder($"PaySilently on sum {sum}", order, "PaySilently");
+            _logger.InfoOrder($"PaySilently on sum {sum}", order);
             // Silent payment is not supported. CanPaySilently returns false.
             throw new NotSupportedException();
         }
@@ -881,7 +881,7 @@ namespace Resto.Front.Api.FoodCardPlugin
         {
             if (orderId is null) return;
 
-            _logger.InfoOrder($"EmergencyCancelPaymentSilently on sum {sum}", orderId, "EmergencyCancelPaymentSilently");
+            _logger.InfoOrder($"EmergencyCancelPaymentSilently on sum {sum}", orderId);
 
             // The same void as EmergencyCancelPayment, without UI.
             FoodCardGateway.Refund(orderId.Value, printer, useSimpleVoid: true);
@@ -910,7 +910,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             // Deletes the existing FoodCard line and adds a new one at the write-off total, rather
             // than editing the sum in place. The counter keeps the deletion from clearing the
             // cards in OnPaymentDeleting.
-            _logger.Info("ApplyPaymentSum", "ApplyPaymentSum");
+            _logger.Info("ApplyPaymentSum");
             Interlocked.Increment(ref sumChangeDepth);
             try
             {
@@ -920,7 +920,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                     .Where(c => !c.Accrue)
                     .Sum(c => c.WriteOffAmount);
                 var sum = Math.Round(writeOff, 2, MidpointRounding.AwayFromZero);
-                _logger.Info($"ApplyPaymentSum total {sum}", "ApplyPaymentSum");
+                _logger.Info($"ApplyPaymentSum total {sum}");
                 var order = operations.GetOrderById(orderId);
                 var paymentType = FoodCardPlugin.PaymentType;
                 if (paymentType is null) return;
@@ -1015,7 +1015,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             // same mismatch again before the sum changes, later updates skip it instead of
             // retrying and showing the popup again.
             restoredPaymentState = state;
-            _logger.WarnOrder($"Payment sum {payment.Sum} differs from cards total {expected}, sum will be restored", context.OrderId, "EnforcePaymentSum");
+            _logger.WarnOrder($"Payment sum {payment.Sum} differs from cards total {expected}, sum will be restored", context.OrderId);
             try
             {
                 // The edit runs through the current payment screen. The screen's own view manager,
@@ -1031,15 +1031,15 @@ namespace Resto.Front.Api.FoodCardPlugin
             {
                 // A screen that cannot be edited, or that changed in the meantime, is only logged.
                 // No exception leaves the screen-update handler.
-                _logger.WarnOrder("Payment sum is not restored: current screen doesn't support editing", context.OrderId, ex, "EnforcePaymentSum");
+                _logger.WarnOrder("Payment sum is not restored: current screen doesn't support editing", context.OrderId, ex);
             }
             catch (OperationCanceledException ex)
             {
-                _logger.WarnOrder("Payment sum is not restored: current screen is changed", context.OrderId, ex, "EnforcePaymentSum");
+                _logger.WarnOrder("Payment sum is not restored: current screen is changed", context.OrderId, ex);
             }
             catch (Exception ex)
             {
-                _logger.ErrorOrder("Error on restore payment sum", context.OrderId, ex, "EnforcePaymentSum");
+                _logger.ErrorOrder("Error on restore payment sum", context.OrderId, ex);
             }
         }
 
@@ -1075,7 +1075,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             if (!card.PaymentAvailable && HasOtherAccrualCard(orderId, card))
             {
                 error = SingleAccrualCardMessage;
-                _logger.WarnOrder("Accrual card is not added by external operation: order already has an accrual card", orderId, "AddExternalCard");
+                _logger.WarnOrder("Accrual card is not added by external operation: order already has an accrual card", orderId);
                 return false;
             }
 
@@ -1092,7 +1092,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             cards.Add(card);
 
             FoodCard.ReplaceOrderCards(orderId, cards);
-            _logger.InfoOrder($"Card '{card.Card}' added by external operation", orderId, "AddExternalCard");
+            _logger.InfoOrder($"Card '{card.Card}' added by external operation", orderId);
             return true;
         }
 
@@ -1111,7 +1111,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 
             if (!card.PaymentAvailable)
             {
-                _logger.WarnOrder($"Card '{card.Card}' cannot be used for write-off", orderId, "SetExternalWriteOff");
+                _logger.WarnOrder($"Card '{card.Card}' cannot be used for write-off", orderId);
                 return false;
             }
 
@@ -1122,7 +1122,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             // a limit of 450 gives 450, and asking for −10 gives 0.
             var writeOff = Math.Round(Math.Min(Math.Max(0, sum), maxWriteOff), 2, MidpointRounding.AwayFromZero);
             if (writeOff != sum)
-                _logger.WarnOrder($"External write-off {sum} limited to {writeOff}", order, "SetExternalWriteOff");
+                _logger.WarnOrder($"External write-off {sum} limited to {writeOff}", order);
 
             card.Accrue = false;
             // PaymentId уже считанной карты не генерируется заново
@@ -1134,7 +1134,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             // ApplyPaymentSum throws, the new write-off is not stored.
             ApplyPaymentSum(orderId, PluginContext.Operations, cards);
             FoodCard.ReplaceOrderCards(orderId, cards);
-            _logger.InfoOrder($"Card '{card.Card}' write-off {card.WriteOffAmount} by external operation", order, "SetExternalWriteOff");
+            _logger.InfoOrder($"Card '{card.Card}' write-off {card.WriteOffAmount} by external operation", order);
             return true;
         }
 
