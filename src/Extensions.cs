@@ -72,13 +72,13 @@ namespace Resto.Front.Api.FoodCardPlugin
                 // Only product items that are not deleted are sent. Other root item kinds are skipped.
                 if(item is IOrderProductItem && !item.Deleted)
                 {
-                    var x = item as IOrderProductItem;
+                    var product = item as IOrderProductItem;
                     OrderItem orderItem = new OrderItem();
-                    orderItem.id = x.Product.Number;
-                    orderItem.name = x.Product.Name;
-                    orderItem.price = x.Price;
-                    orderItem.amount = x.Amount;
-                    orderItem.total = x.ResultSum;
+                    orderItem.id = product.Product.Number;
+                    orderItem.name = product.Product.Name;
+                    orderItem.price = product.Price;
+                    orderItem.amount = product.Amount;
+                    orderItem.total = product.ResultSum;
                     list.Add(orderItem);
                 }
             }

@@ -246,7 +246,7 @@ namespace Resto.Front.Api.FoodCardPlugin {
             if (payment?.Type == null) return false;
 
             try {
-                return PluginContext.Operations.GetPaymentSystemKey(payment.Type) == "FoodCard";
+                return PluginContext.Operations.GetPaymentSystemKey(payment.Type) == FoodCardPaymentProcessor.PaymentSystemKeyName;
             } catch (Exception) {
                 return false;
             }

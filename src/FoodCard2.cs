@@ -357,11 +357,11 @@ namespace Resto.Front.Api.FoodCardPlugin
             // Null properties are omitted rather than sent as null. Unset optional fields such as
             // identifierType, identifierSubType or confirmCodeList then don't appear in the body,
             // and neither does any string left null.
-            var jsonR = JsonConvert.SerializeObject(request, new JsonSerializerSettings
+            var requestString = JsonConvert.SerializeObject(request, new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Ignore
             });
-            return Send(path, jsonR, out error, out network_error);
+            return Send(path, requestString, out error, out network_error);
         }
 
         public static string Send(string path, string request_string, out string error, out bool network_error)

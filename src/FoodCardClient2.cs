@@ -16,13 +16,13 @@ using Newtonsoft.Json;
 using Resto.Front.Api.FoodCardPlugin.Models;
 using Resto.Front.Api.FoodCardPlugin.Properties;
 using static Resto.Front.Api.FoodCardPlugin.FoodCard2;
-using IPluginLogger = Resto.Front.Api.Plugins.Common.Logger.PluginLogger;
+using Resto.Front.Api.Plugins.Common.Logger;
 
 namespace Resto.Front.Api.FoodCardPlugin
 {
 	public static partial class FoodCardClient2
 	{
-		private static readonly IPluginLogger _logger = new IPluginLogger("FoodCardClient2");
+		private static readonly PluginLogger _logger = new PluginLogger("FoodCardClient2");
 
 		/// <summary>
 		/// Counts the first send as well, so 3 means at most two retries and two 250 ms pauses.
@@ -141,9 +141,8 @@ namespace Resto.Front.Api.FoodCardPlugin
 				+ "/v2/partner/" + Settings.Default.partner_name
 				+ "/" + path;
 			var retryAllowed = IsRetryAllowed(path);
-			// Despite the name, this is the fixed attempt limit: 3 normally and 1 for commit or
-			// refund.
-			var attemptsLeft = retryAllowed ? MaxAttempts : 1;
+			// MaxAttempts normally and 1 for commit or refund.
+			var attemptLimit = retryAllowed ? MaxAttempts : 1;
 			_logger.Info("POST to URL: " + url);
 			_logger.Info("Request: " + request_string);
 
@@ -159,7 +158,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 				httpStatus = result.HttpStatus;
 
 				var shouldRetry = IsRetryable(result);
-				var reachedMax = attempt >= attemptsLeft;
+				var reachedMax = attempt >= attemptLimit;
 
 				if (!shouldRetry || reachedMax)
 				{
@@ -167,7 +166,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 					// transient failure.
 					if (shouldRetry)
 					{
-						_logger.Warn(attemptsLeft > 1
+						_logger.Warn(attemptLimit > 1
 							? $"Request '{path}' failed after {attempt} attempts. Last error: {result.ErrorType}"
 							: $"Request '{path}' failed and is not retried. Last error: {result.ErrorType}");
 					}
@@ -182,7 +181,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 					return result.Body;
 				}
 
-				_logger.Info($"Request '{path}' attempt {attempt} of {attemptsLeft} failed, retrying. Error: {result.ErrorType}");
+				_logger.Info($"Request '{path}' attempt {attempt} of {attemptLimit} failed, retrying. Error: {result.ErrorType}");
 				Thread.Sleep(RetryDelayMs);
 				attempt++;
 			}
@@ -194,7 +193,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 				&& !string.Equals(path, RefundPath, StringComparison.OrdinalIgnoreCase);
 		}
 
-		private static bool IsRetryable(Models.HttpExchangeResult result)
+		private static bool IsRetryable(HttpExchangeResult result)
 		{
 			// Body is set only when UploadString succeeded; provider error bodies go to Error
 			// instead.
@@ -215,7 +214,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 				|| (result.HttpStatus >= 500 && result.HttpStatus <= 599);
 		}
 
-		private static void LogAttemptFailure(Models.HttpExchangeResult result)
+		private static void LogAttemptFailure(HttpExchangeResult result)
 		{
 			if (result.Body != null)
 			{
@@ -239,9 +238,9 @@ namespace Resto.Front.Api.FoodCardPlugin
 			}
 		}
 
-		private static Models.HttpExchangeResult SendOnce(string url, string request_string)
+		private static HttpExchangeResult SendOnce(string url, string request_string)
 		{
-			var result = new Models.HttpExchangeResult();
+			var result = new HttpExchangeResult();
 
 			try
 			{

@@ -387,7 +387,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 if (status != null)
                 {
                     // Setting the flag here makes the next call return before any gateway request.
-                    if (status.orderStatus == "REFUNDED" || status.orderStatus == "PART_REFUNDED")
+                    if (status.orderStatus == OrderStatusResponse.Refunded || status.orderStatus == OrderStatusResponse.PartRefunded)
                     {
                         FoodCard.MarkRefunded(orderId);
                         return;
@@ -395,7 +395,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 
                     // These statuses return without marking, so a later call asks the gateway
                     // again.
-                    if (status.orderStatus == "CREATED" || status.orderStatus == "CANCELLED")
+                    if (status.orderStatus == OrderStatusResponse.Created || status.orderStatus == OrderStatusResponse.Cancelled)
                     {
                         return;
                     }

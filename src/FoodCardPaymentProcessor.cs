@@ -224,10 +224,10 @@ namespace Resto.Front.Api.FoodCardPlugin
 
                 // Returns true for a write-off and false for an accrual. Null means cancelled:
                 // reading ends, and the cards already in the list are kept.
-                var write = CardMenu.ResolveCardOperation(viewManager, card);
-                if (write == null) break;
+                var writeOff = CardMenu.ResolveCardOperation(viewManager, card);
+                if (writeOff == null) break;
 
-                if (!write.Value)
+                if (!writeOff.Value)
                 {
                     // The session list is passed as well, so a second accrual card read in this
                     // same session is caught before anything is saved.
@@ -498,9 +498,9 @@ namespace Resto.Front.Api.FoodCardPlugin
                 if (sum == 0)
                 {
                     _logger.InfoOrder($"Delete type '{payment.Type.Name}'", order);
-                    var s = operations.CreateEditSession();
-                    s.DeletePaymentItem(payment, order);
-                    operations.SubmitChanges(s, credentials);
+                    var deleteSession = operations.CreateEditSession();
+                    deleteSession.DeletePaymentItem(payment, order);
+                    operations.SubmitChanges(deleteSession, credentials);
                     return;
                 }
                 _logger.InfoOrder($"Change type '{payment.Type.Name}'", order);
@@ -512,12 +512,12 @@ namespace Resto.Front.Api.FoodCardPlugin
             if (sum == 0) return;
 
             _logger.InfoOrder($"Add type '{paymentItem.Type.Name}'", order);
-            var ses = operations.CreateEditSession();
+            var addSession = operations.CreateEditSession();
             // The new line is added and pinned within the same session, and both changes are
             // submitted once.
-            var newPaymentItem = ses.AddPaymentItem(sum, null, paymentItem.Type, order, null);
-            ses.ChangePaymentItemSum(sum, sum, sum, newPaymentItem, order);
-            operations.SubmitChanges(ses, credentials);
+            var newPaymentItem = addSession.AddPaymentItem(sum, null, paymentItem.Type, order, null);
+            addSession.ChangePaymentItemSum(sum, sum, sum, newPaymentItem, order);
+            operations.SubmitChanges(addSession, credentials);
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 		private const int MaxCardSyncPasses = 2;
 		private readonly Stack<IDisposable> subscriptions;
 
-		public static IPaymentType PaymentType => PluginContext.Operations.GetActivePaymentTypes("FoodCard").FirstOrDefault();
+		public static IPaymentType PaymentType => PluginContext.Operations.GetActivePaymentTypes(FoodCardPaymentProcessor.PaymentSystemKeyName).FirstOrDefault();
 
 		private static FoodCardPaymentProcessor paymentSystem;
 
@@ -336,9 +336,9 @@ namespace Resto.Front.Api.FoodCardPlugin
 		public static List<OperationInfo> GetPaymentsInfo(this IOrder order, Guid? type, decimal sum)
 		{
 			var list = new List<OperationInfo>();
-			foreach (var i in order.Payments)
-				if (!type.HasValue || i.Type.Id != type)
-					list.Add(new OperationInfo { sum = (int)((i.Sum > order.ResultSum ? order.ResultSum : i.Sum) * 100M), type = i.Type.Kind == PaymentTypeKind.Card ? Enums.OperationType.PaymentByCard : Enums.OperationType.PaymentByCash });
+			foreach (var payment in order.Payments)
+				if (!type.HasValue || payment.Type.Id != type)
+					list.Add(new OperationInfo { sum = (int)((payment.Sum > order.ResultSum ? order.ResultSum : payment.Sum) * 100M), type = payment.Type.Kind == PaymentTypeKind.Card ? Enums.OperationType.PaymentByCard : Enums.OperationType.PaymentByCash });
 
 			if (type.HasValue)
 				list.Add(new OperationInfo { sum = (int)(sum * 100M), type = Enums.OperationType.FoodCard });
@@ -427,21 +427,21 @@ namespace Resto.Front.Api.FoodCardPlugin
 
 		private static List<OrderItem> GetOrderProducts(this IReadOnlyList<IOrderRootItem> items)
 		{
-			var r = new List<OrderItem>();
-			foreach (var i in items)
-				if (i is IOrderProductItem && !i.Deleted)
+			var products = new List<OrderItem>();
+			foreach (var item in items)
+				if (item is IOrderProductItem && !item.Deleted)
 				{
-					var op = i as IOrderProductItem;
-					var o = new OrderItem();
-					o.id = op.Product.Number;
-					o.name = op.Product.Name;
-					o.price = op.Price;
-					o.amount = op.Amount;
-					o.total = op.ResultSum;
-					r.Add(o);
+					var product = item as IOrderProductItem;
+					var orderItem = new OrderItem();
+					orderItem.id = product.Product.Number;
+					orderItem.name = product.Product.Name;
+					orderItem.price = product.Price;
+					orderItem.amount = product.Amount;
+					orderItem.total = product.ResultSum;
+					products.Add(orderItem);
 				}
 
-			return r;
+			return products;
 		}
 	}
 }
