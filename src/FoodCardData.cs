@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Xml;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 
@@ -68,15 +70,15 @@ namespace Resto.Front.Api.FoodCardPlugin
 
         public string ToXml()
         {
-            var xmlWriterSettings = new System.Xml.XmlWriterSettings()
+            var xmlWriterSettings = new XmlWriterSettings()
             {
                 OmitXmlDeclaration = true
             };
-            using (var stringWriter = new System.IO.StringWriter())
+            using (var stringWriter = new StringWriter())
             {
-                using (var writer = System.Xml.XmlWriter.Create(stringWriter, xmlWriterSettings))
+                using (var writer = XmlWriter.Create(stringWriter, xmlWriterSettings))
                 {
-                    FoodCardData.Serializer.Serialize(writer, this);
+                    Serializer.Serialize(writer, this);
                     return stringWriter.ToString();
                 }
             }
@@ -101,7 +103,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 
             using (var reader = new StringReader(data))
             {
-                return (FoodCardData)FoodCardData.Serializer.Deserialize(reader);
+                return (FoodCardData)Serializer.Deserialize(reader);
             }
         }
     }
@@ -111,24 +113,24 @@ namespace Resto.Front.Api.FoodCardPlugin
     {
         private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(FoodCardSelection));
 
-        public System.Collections.Generic.List<FoodCardData> Cards { get; set; }
+        public List<FoodCardData> Cards { get; set; }
 
         public FoodCardSelection()
         {
-            Cards = new System.Collections.Generic.List<FoodCardData>();
+            Cards = new List<FoodCardData>();
         }
 
         public string ToXml()
         {
-            var xmlWriterSettings = new System.Xml.XmlWriterSettings()
+            var xmlWriterSettings = new XmlWriterSettings()
             {
                 OmitXmlDeclaration = true
             };
-            using (var stringWriter = new System.IO.StringWriter())
+            using (var stringWriter = new StringWriter())
             {
-                using (var writer = System.Xml.XmlWriter.Create(stringWriter, xmlWriterSettings))
+                using (var writer = XmlWriter.Create(stringWriter, xmlWriterSettings))
                 {
-                    FoodCardSelection.Serializer.Serialize(writer, this);
+                    Serializer.Serialize(writer, this);
                     return stringWriter.ToString();
                 }
             }
@@ -158,21 +160,21 @@ namespace Resto.Front.Api.FoodCardPlugin
                 var card = JsonConvert.DeserializeObject<FoodCardData>(data);
                 return card == null
                     ? null
-                    : new FoodCardSelection { Cards = new System.Collections.Generic.List<FoodCardData> { card } };
+                    : new FoodCardSelection { Cards = new List<FoodCardData> { card } };
             }
 
             if (data.Contains("FoodCardSelection"))
             {
                 using (var reader = new StringReader(data))
                 {
-                    return (FoodCardSelection)FoodCardSelection.Serializer.Deserialize(reader);
+                    return (FoodCardSelection)Serializer.Deserialize(reader);
                 }
             }
 
             var oldCard = FoodCardData.FromStoredString(data);
             return oldCard == null
                 ? null
-                : new FoodCardSelection { Cards = new System.Collections.Generic.List<FoodCardData> { oldCard } };
+                : new FoodCardSelection { Cards = new List<FoodCardData> { oldCard } };
         }
     }
 }

@@ -13,15 +13,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using FrontApi = Resto.Front.Api;
 using Newtonsoft.Json;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Cheques;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
+using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Extensions;
+using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.Plugins.Common.Helpers;
 using Resto.Front.Api.Plugins.Common.Logger;
 using Resto.Front.Api.UI;
@@ -91,9 +92,9 @@ namespace Resto.Front.Api.FoodCardPlugin
         public void CollectData(
             Guid orderId,
             Guid paymentTypeId,
-            FrontApi.Data.Security.IUser cashier,
+            IUser cashier,
             IReceiptPrinter printer,
-            FrontApi.UI.IViewManager viewManager,
+            IViewManager viewManager,
             IPaymentDataContext context)
         {
             try
@@ -186,7 +187,7 @@ namespace Resto.Front.Api.FoodCardPlugin
         /// limits, then append to the list. The list is changed in place. Reading stops on a
         /// cancelled dialog, when nothing is left to pay, or when the cashier answers no.
         /// </summary>
-        private static void CollectCards(Guid orderId, List<FoodCardData> cards, FrontApi.UI.IViewManager viewManager)
+        private static void CollectCards(Guid orderId, List<FoodCardData> cards, IViewManager viewManager)
         {
             // Without a view manager no dialog can be shown, so collecting cards silently is
             // refused.
@@ -286,7 +287,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 throw new PaymentActionCancelledException();
         }
 
-        private static bool AskAnotherCard(Guid orderId, List<FoodCardData> cards, FrontApi.UI.IViewManager viewManager)
+        private static bool AskAnotherCard(Guid orderId, List<FoodCardData> cards, IViewManager viewManager)
         {
             var order = PluginContext.Operations.GetOrderById(orderId);
             // Nothing is left to pay after the last card, so no question is shown and the loop
@@ -371,9 +372,9 @@ namespace Resto.Front.Api.FoodCardPlugin
             Guid paymentTypeId,
             Guid transactionId,
             IPointOfSale pointOfSale,
-            FrontApi.Data.Security.IUser cashier,
+            IUser cashier,
             IReceiptPrinter printer,
-            FrontApi.UI.IViewManager viewManager,
+            IViewManager viewManager,
             IPaymentDataContext context)
         {
             if (orderId is null) return;
@@ -390,10 +391,10 @@ namespace Resto.Front.Api.FoodCardPlugin
         public void OnPaymentAdded(
             IOrder order,
             IPaymentItem paymentItem,
-            FrontApi.Data.Security.IUser cashier,
+            IUser cashier,
             IOperationService operationService,
             IReceiptPrinter printer,
-            FrontApi.UI.IViewManager viewManager,
+            IViewManager viewManager,
             IPaymentDataContext context)
         {
             var cards = FoodCard.GetOrderCards(order.Id);
@@ -437,10 +438,10 @@ namespace Resto.Front.Api.FoodCardPlugin
         public void OnPaymentDeleting(
             IOrder order,
             IPaymentItem paymentItem,
-            FrontApi.Data.Security.IUser cashier,
+            IUser cashier,
             IOperationService operationService,
             IReceiptPrinter printer,
-            FrontApi.UI.IViewManager viewManager,
+            IViewManager viewManager,
             IPaymentDataContext context)
         {
             _logger.InfoOrderCallerOnly(order);
@@ -603,10 +604,10 @@ namespace Resto.Front.Api.FoodCardPlugin
         public bool OnPreliminaryPaymentEditing(
             IOrder order,
             IPaymentItem paymentItem,
-            FrontApi.Data.Security.IUser cashier,
+            IUser cashier,
             IOperationService operationService,
             IReceiptPrinter printer,
-            FrontApi.UI.IViewManager viewManager,
+            IViewManager viewManager,
             IPaymentDataContext context)
         {
             try
@@ -622,7 +623,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             return false;
         }
 
-        private static void ShowSumEditingError(FrontApi.UI.IViewManager viewManager)
+        private static void ShowSumEditingError(IViewManager viewManager)
         {
             // In a silent context there is no view manager, so nothing is shown.
             if (viewManager is null) return;
@@ -641,10 +642,10 @@ namespace Resto.Front.Api.FoodCardPlugin
             IPaymentItem paymentItem,
             Guid transactionId,
             IPointOfSale pointOfSale,
-            FrontApi.Data.Security.IUser cashier,
+            IUser cashier,
             IOperationService operationService,
             IReceiptPrinter printer,
-            FrontApi.UI.IViewManager viewManager,
+            IViewManager viewManager,
             IPaymentDataContext context)
         {
             _logger.InfoOrder($"Pay on sum {sum}", order);
@@ -788,9 +789,9 @@ namespace Resto.Front.Api.FoodCardPlugin
             Guid paymentTypeId,
             Guid transactionId,
             IPointOfSale pointOfSale,
-            FrontApi.Data.Security.IUser cashier,
+            IUser cashier,
             IReceiptPrinter printer,
-            FrontApi.UI.IViewManager viewManager,
+            IViewManager viewManager,
             IPaymentDataContext context)
         {
             // A return requires an order id. The gateway refunds the order as a whole rather than
@@ -822,9 +823,9 @@ namespace Resto.Front.Api.FoodCardPlugin
             Guid? orderId,
             Guid paymentTypeId,
             IPointOfSale pointOfSale,
-            FrontApi.Data.Security.IUser cashier,
+            IUser cashier,
             IReceiptPrinter printer,
-            FrontApi.UI.IViewManager viewManager)
+            IViewManager viewManager)
         {
             if (orderId is null)
                 throw new PaymentActionFailedException("Возврат без заказа не поддерживается", forceCloseTerminal: false);
@@ -841,7 +842,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             Guid paymentTypeId,
             Guid transactionId,
             IPointOfSale pointOfSale,
-            FrontApi.Data.Security.IUser cashier,
+            IUser cashier,
             IReceiptPrinter printer,
             IPaymentDataContext context)
         {
@@ -860,7 +861,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             IPaymentItem paymentItem,
             Guid transactionId,
             IPointOfSale pointOfSale,
-            FrontApi.Data.Security.IUser cashier,
+            IUser cashier,
             IReceiptPrinter printer,
             IPaymentDataContext context)
         {
@@ -875,7 +876,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             Guid paymentTypeId,
             Guid transactionId,
             IPointOfSale pointOfSale,
-            FrontApi.Data.Security.IUser cashier,
+            IUser cashier,
             IReceiptPrinter printer,
             IPaymentDataContext context)
         {
@@ -973,8 +974,8 @@ namespace Resto.Front.Api.FoodCardPlugin
         /// Для того же расхождения восстановление повторно не выполняется.
         /// </summary>
         internal static void EnforcePaymentSum(
-            FrontApi.OperationContexts.IPaymentScreenUpdatedContext context,
-            FrontApi.UI.IViewManager viewManager,
+            IPaymentScreenUpdatedContext context,
+            IViewManager viewManager,
             IOperationService operations)
         {
             // Skipped during the plugin's own edits, so their intermediate sums are not taken as
