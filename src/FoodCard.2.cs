@@ -114,7 +114,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             try
             {
                 var path = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "data.json");
-                _logger.Info("Checking " + path, nameof(RestoreCards));
+                _logger.Info("Checking " + path);
                 if (!File.Exists(path))
                 {
                     return;
@@ -135,7 +135,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
             catch (Exception e)
             {
-                _logger.Error("Error on restore cards", e, nameof(RestoreCards));
+                _logger.Error("Error on restore cards", e);
             }
         }
 
@@ -319,7 +319,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
             catch (Exception e)
             {
-                _logger.Error("Error on save cards", e, nameof(SaveCardsLocked));
+                _logger.Error("Error on save cards", e);
             }
         }
 
@@ -331,8 +331,8 @@ namespace Resto.Front.Api.FoodCardPlugin
                 // The server setting is used as a plain prefix, so it must end where a method name
                 // can follow directly.
                 var url = Settings.Default.server + method;
-                _logger.Info(url, nameof(Send));
-                _logger.Info(json_r, nameof(Send));
+                _logger.Info(url);
+                _logger.Info(json_r);
 
                 using var client = new WebClient
                 {
@@ -341,7 +341,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 };
 
                 var json_res = client.UploadString(url, json_r);
-                _logger.Info(json_res, nameof(Send));
+                _logger.Info(json_res);
 
                 // Only card-info and order get typed responses. Any other method, ping included,
                 // returns null on success.
@@ -363,7 +363,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 {
                     var st = new StreamReader(stream);
                     var json_res = st.ReadToEnd();
-                    _logger.Error("Error on request '" + method + "': " + json_res, null, nameof(Send));
+                    _logger.Error("Error on request '" + method + "': " + json_res);
                     try
                     {
                         return JsonConvert.DeserializeObject<ResponseBase>(json_res);
@@ -383,7 +383,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             {
                 // Any other failure, including a body that is not valid JSON, is reported as
                 // status "500".
-                _logger.Error("Error on send request '" + method + "'", e, nameof(Send));
+                _logger.Error("Error on send request '" + method + "'", e);
                 return new ResponseBase()
                 {
                     status = "500",

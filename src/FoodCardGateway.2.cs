@@ -60,7 +60,7 @@ namespace Resto.Front.Api.FoodCardPlugin
         }
         else if (!string.IsNullOrEmpty(error))
         {
-          _logger.InfoOrder("Order status: " + error, order, "Execute");
+          _logger.InfoOrder("Order status: " + error, order);
         }
 
         var cards = CollectCards(order, currentPayment, currentCard);
@@ -127,7 +127,7 @@ namespace Resto.Front.Api.FoodCardPlugin
         // instead of rebuilding payments from no cards.
         FoodCard.MarkPaid(order.Id);
         FoodCard.ForgetOrder(order.Id);
-        _logger.InfoOrder("Payment success", order, "Execute");
+        _logger.InfoOrder("Payment success", order);
         if (!string.IsNullOrEmpty(commit.screenInfo))
         {
           PluginContext.Operations.AddNotificationMessage(commit.screenInfo, "FoodCard");
@@ -182,7 +182,7 @@ namespace Resto.Front.Api.FoodCardPlugin
         }
         FoodCard.MarkRefunded(orderId);
         FoodCard.ForgetOrder(orderId);
-        _logger.InfoOrder("Refund success: " + refund.respText, orderId, "Refund");
+        _logger.InfoOrder("Refund success: " + refund.respText, orderId);
         if (!string.IsNullOrEmpty(refund.screenInfo))
         {
           PluginContext.Operations.AddNotificationMessage(refund.screenInfo, "FoodCard");

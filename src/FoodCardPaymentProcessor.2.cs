@@ -122,7 +122,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                     card.SetWriteOff(amount.Value);
                     selectedCards.Add(card);
 
-                    _logger.InfoOrder(string.Format("Card '{0}' write-off {1}, bonuses {2}", card.Card, card.WriteOffAmount, card.BonusWriteOff), orderId, "CollectData");
+                    _logger.InfoOrder(string.Format("Card '{0}' write-off {1}, bonuses {2}", card.Card, card.WriteOffAmount, card.BonusWriteOff), orderId);
 
                     // Payments of the food card type itself are left out of paidSum, because the
                     // selected cards replace them. If the type is unknown, every payment counts.
@@ -173,12 +173,12 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
             catch (PaymentActionFailedException exception)
             {
-                _logger.ErrorOrder(exception.Message, orderId, "CollectData");
+                _logger.ErrorOrder(exception.Message, orderId);
                 throw;
             }
             catch (Exception exception)
             {
-                _logger.ErrorOrder("Error on collect data", orderId, exception, "CollectData");
+                _logger.ErrorOrder("Error on collect data", orderId, exception);
                 throw new PaymentActionFailedException(exception.Message);
             }
         }
@@ -229,12 +229,12 @@ namespace Resto.Front.Api.FoodCardPlugin
 
                 SetPaymentSum(paymentItem, order.Id, paymentSum, paymentSum, paymentSum, operationService);
                 FoodCard.ReplaceOrderCards(order.Id, selection.Cards);
-                _logger.InfoOrder(string.Format("FoodCard payment locked to {0}", paymentSum), order, "OnPaymentAdded");
+                _logger.InfoOrder(string.Format("FoodCard payment locked to {0}", paymentSum), order);
             }
             catch (Exception exception)
             {
                 FoodCard.ForgetOrder(order.Id);
-                _logger.ErrorOrder("Error on add payment", order, exception, "OnPaymentAdded");
+                _logger.ErrorOrder("Error on add payment", order, exception);
                 PluginContext.Operations.AddErrorMessage(exception.Message, PaymentSystemKeyName);
                 SetPaymentSum(paymentItem, order.Id, 0, 0, 0, operationService);
             }
@@ -242,7 +242,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 
         public void OnPaymentDeleting(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
-            _logger.InfoOrderCallerOnly(order, "OnPaymentDeleting");
+            _logger.InfoOrderCallerOnly(order);
             // Dropping the payment also drops the cards stored for the order, so they can be read
             // again.
             FoodCard.ForgetOrder(order.Id);
@@ -265,12 +265,12 @@ namespace Resto.Front.Api.FoodCardPlugin
             {
                 if (sum == 0)
                 {
-                    _logger.InfoOrder("Delete type '" + payItem.Type.Name + "'", order, "SetPaymentSum");
+                    _logger.InfoOrder("Delete type '" + payItem.Type.Name + "'", order);
                     session.DeletePaymentItem(payItem, order);
                 }
                 else
                 {
-                    _logger.InfoOrder("Change type '" + payItem.Type.Name + "'", order, "SetPaymentSum");
+                    _logger.InfoOrder("Change type '" + payItem.Type.Name + "'", order);
                     session.ChangePaymentItemSum(sum, min, max, payItem, order);
                 }
                 operations.SubmitChanges(session, credentials);
@@ -279,7 +279,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             {
                 if (sum != 0)
                 {
-                    _logger.InfoOrder("Add type '" + paymentItem.Type.Name + "'", order, "SetPaymentSum");
+                    _logger.InfoOrder("Add type '" + paymentItem.Type.Name + "'", order);
                     var newPaymentItem = session.AddPaymentItem(sum, null, paymentItem.Type, order);
                     // AddPaymentItem takes only the sum, so the min and max limits are applied by
                     // a change in the same session.
@@ -310,12 +310,12 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
             catch (PaymentActionFailedException exception)
             {
-                _logger.ErrorOrder(exception.Message, order, "Pay");
+                _logger.ErrorOrder(exception.Message, order);
                 throw;
             }
             catch (Exception exception)
             {
-                _logger.ErrorOrder("Error on pay", order, exception, "Pay");
+                _logger.ErrorOrder("Error on pay", order, exception);
                 throw new PaymentActionFailedException(exception.Message);
             }
         }
@@ -338,7 +338,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
             catch (Exception exception)
             {
-                _logger.ErrorOrder("Error on return payment", orderId, exception, "ReturnPayment");
+                _logger.ErrorOrder("Error on return payment", orderId, exception);
                 throw new PaymentActionFailedException(exception.Message);
             }
         }
@@ -504,7 +504,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 FoodCard.ReplaceOrderCards(orderId, cards);
                 ApplyPaymentSum(orderId, operations);
 
-                _logger.InfoOrder(string.Format("Card '{0}' write-off {1}, bonuses {2}", card.Card, card.WriteOffAmount, card.BonusWriteOff), orderId, "AddCard");
+                _logger.InfoOrder(string.Format("Card '{0}' write-off {1}, bonuses {2}", card.Card, card.WriteOffAmount, card.BonusWriteOff), orderId);
             }
             catch (PaymentActionFailedException exception)
             {
@@ -617,7 +617,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 if (result is CardInputDialogResult)
                 {
                     CardInputDialogResult dialogResult = (CardInputDialogResult)result;
-                    _logger.Info("Card read from slider, track2 length: " + (dialogResult.Track2 ?? "").Length, "ReadCard");
+                    _logger.Info("Card read from slider, track2 length: " + (dialogResult.Track2 ?? "").Length);
                     // Track2 may be null. The trim below turns it into empty input.
                     inputText = dialogResult.Track2;
                 }
@@ -665,7 +665,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
             catch (Exception exception)
             {
-                _logger.Error("Error on read custom data", exception, "ReadSelection");
+                _logger.Error("Error on read custom data", exception);
             }
 
             try
@@ -674,7 +674,7 @@ namespace Resto.Front.Api.FoodCardPlugin
             }
             catch (Exception exception)
             {
-                _logger.Error("Error on read rollback data", exception, "ReadSelection");
+                _logger.Error("Error on read rollback data", exception);
                 return null;
             }
         }
@@ -694,7 +694,7 @@ namespace Resto.Front.Api.FoodCardPlugin
         private static bool IsCardAlreadyAdded(Guid orderId, FoodCardData card)
         {
             List<FoodCardData> orderCards = FoodCard.GetOrderCards(orderId);
-            _logger.Info("OrderCards is " + JsonConvert.SerializeObject(orderCards), "IsCardAlreadyAdded");
+            _logger.Info("OrderCards is " + JsonConvert.SerializeObject(orderCards));
             // Matching is by IdentifierBase64, ordinal and case-sensitive.
             if (FoodCard.GetOrderCards(orderId).Any(c => SameCard(c, card)))
             {

@@ -28,7 +28,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 	{
 		private readonly Stack<IDisposable> subscriptions;
 
-		private static FoodCardPaymentProcessor paymentSystem1;
+		private static FoodCardPaymentProcessor paymentSystem;
 
 		private static readonly PluginLogger _logger = new PluginLogger("FoodCardPlugin");
 
@@ -55,14 +55,14 @@ namespace Resto.Front.Api.FoodCardPlugin
 			_logger.Info("FoodCardPlugin starting...");
 			LogSettings();
 			FoodCard.RestoreCards();
-			paymentSystem1 = new FoodCardPaymentProcessor();
+			paymentSystem = new FoodCardPaymentProcessor();
 			try
 			{
-				subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentSystem1, false, default(FiscalPaymentTypeGroup)));
-				subscriptions.Push(new Timer(new TimerCallback(timer_callback), null, TimeSpan.FromSeconds(0), Settings.Default.interval));
-				subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(new Func<Guid, CashCheque>(this.Print)));
-				subscriptions.Push(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(new Action<(IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext)>(NavigateToPaymentScreen)));
-				PluginContext.Operations.AddButtonToPaymentScreen("FoodCard: показать карты", false, true, new Action<(IOrder, IOperationService, IViewManager, (Guid, string, bool, string))>(FoodCardPaymentScreenButtonClick), null);
+				subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentSystem, false, default(FiscalPaymentTypeGroup)));
+				subscriptions.Push(new Timer(timer_callback, null, TimeSpan.FromSeconds(0), Settings.Default.interval));
+				subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(Print));
+				subscriptions.Push(PluginContext.Notifications.NavigatingToPaymentScreen.Subscribe(NavigateToPaymentScreen));
+				PluginContext.Operations.AddButtonToPaymentScreen("FoodCard: показать карты", false, true, FoodCardPaymentScreenButtonClick, null);
 				subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "Checkin", ctx => Checkin(ctx), null, null));
 				subscriptions.Push(PluginContext.Operations.RegisterExternalOperation<string, string>("LoyaltyExchange", "Payment", ctx => Payment(ctx), null, null));
 			}
@@ -71,9 +71,9 @@ namespace Resto.Front.Api.FoodCardPlugin
 				_logger.Warn(ex.Message);
 				PluginContext.Shutdown("Not inited");
 			}
-			catch (PaymentSystemRegistrationException ex2)
+			catch (PaymentSystemRegistrationException ex)
 			{
-				_logger.Warn("Payment system '" + paymentSystem1.PaymentSystemKey + "': '" + paymentSystem1.PaymentSystemName + "' wasn't registered. Reason: " + ex2.Message);
+				_logger.Warn("Payment system '" + paymentSystem.PaymentSystemKey + "': '" + paymentSystem.PaymentSystemName + "' wasn't registered. Reason: " + ex.Message);
 				PluginContext.Shutdown("Not inited");
 			}
 		}
@@ -85,23 +85,23 @@ namespace Resto.Front.Api.FoodCardPlugin
 				List<FoodCardData> orderCards = FoodCard.GetOrderCards(ctx.Item1.Id);
 				List<string> list = new List<string> { "Добавить карту" };
 				list.AddRange(orderCards.Select(FoodCardPaymentProcessor.FormatCardLine));
-				int num = ctx.Item3.ShowChooserPopup("Карты заказа", list, -1, ButtonWidth.Double, null);
-				if (num < 0)
+				int index = ctx.Item3.ShowChooserPopup("Карты заказа", list, -1, ButtonWidth.Double, null);
+				if (index < 0)
 				{
 					return;
 				}
-				if (num == 0)
+				if (index == 0)
 				{
 					FoodCardPaymentProcessor.AddCard(ctx.Item1.Id, ctx.Item3, ctx.Item2);
 					return;
 				}
-				FoodCardData card = orderCards[num - 1];
-				int num2 = ctx.Item3.ShowChooserPopup(FoodCardPaymentProcessor.FormatCardLine(card), new List<string> { "Оставить как есть", "Удалить", "Изменить сумму" }, -1, ButtonWidth.Double, null);
-				if (num2 <= 0)
+				FoodCardData card = orderCards[index - 1];
+				int action = ctx.Item3.ShowChooserPopup(FoodCardPaymentProcessor.FormatCardLine(card), new List<string> { "Оставить как есть", "Удалить", "Изменить сумму" }, -1, ButtonWidth.Double, null);
+				if (action <= 0)
 				{
 					return;
 				}
-				if (num2 == 1)
+				if (action == 1)
 				{
 					if (card.Accrue)
 					{
@@ -147,7 +147,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 		{
 			try
 			{
-				_logger.Info(ctx.Item1, "Payment");
+				_logger.Info(ctx.Item1);
 				LoyaltyCheckinRequest request = JsonConvert.DeserializeObject<LoyaltyCheckinRequest>(ctx.Item1);
 				var order = PluginContext.Operations.GetOrderById(request.orderId);
 				IPaymentItem fooditem = order.Payments.FirstOrDefault(x => x.Type.Id == PaymentType.Id);
@@ -168,7 +168,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 
 		private string Checkin((string, string, int, Guid) ctx)
 		{
-			_logger.Info("Checkin " + ctx.Item1, "Checkin");
+			_logger.Info("Checkin " + ctx.Item1);
 			try
 			{
 				LoyaltyCheckinRequest request = JsonConvert.DeserializeObject<LoyaltyCheckinRequest>(ctx.Item1);
@@ -210,10 +210,10 @@ namespace Resto.Front.Api.FoodCardPlugin
 		{
 			try
 			{
-				_logger.Info(($"Current settings: cashBoxId = {Settings.Default.cashBoxId}, " +
+				_logger.Info($"Current settings: cashBoxId = {Settings.Default.cashBoxId}, " +
 					$"authToken = {(string.IsNullOrEmpty(Settings.Default.authToken) ? "<empty>" : "<hidden>")}, " +
 					$"server = {Settings.Default.server}, " +
-					$"{"interval"} = {Settings.Default.interval}"));
+					$"interval = {Settings.Default.interval}");
 			}
 			catch (Exception ex)
 			{
@@ -223,7 +223,7 @@ namespace Resto.Front.Api.FoodCardPlugin
 
 		public void NavigateToPaymentScreen((IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext) tuple)
 		{
-			FoodCardPlugin._logger.InfoOrderCallerOnly(tuple.Item1);
+			_logger.InfoOrderCallerOnly(tuple.Item1);
 		}
 
 		private void timer_callback(object state)

@@ -60,7 +60,7 @@ namespace Resto.Front.Api.FoodCardPlugin
                 subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentSystem, false));
                 // Pings start at once and repeat at the interval setting. The callback ignores
                 // failures.
-                subscriptions.Push(new Timer(new TimerCallback(timer_callback), null,TimeSpan.FromSeconds(0), Properties.Settings.Default.interval));
+                subscriptions.Push(new Timer(timer_callback, null,TimeSpan.FromSeconds(0), Properties.Settings.Default.interval));
                 subscriptions.Push(PluginContext.Notifications.CashChequePrinting.Subscribe(Print));
                 // Opening the payment screen drops any pending accrual, so the card must be taken
                 // again each time.

@@ -28,14 +28,12 @@ namespace Resto.Front.Api.FoodCardPlugin
 			List<OperationInfo> list = new List<OperationInfo>();
 			foreach (IPaymentItem paymentItem in order.Payments)
 			{
-				if (type == null || !(paymentItem.Type.Id == type))
+				if (type == null || paymentItem.Type.Id != type)
 				{
 					list.Add(new OperationInfo
 					{
-						sum = (int)(((paymentItem.Sum > order.ResultSum) ? order.ResultSum : paymentItem.Sum) * 100m),
-						type = (
-						paymentItem.Type.Kind == PaymentTypeKind.Card
-						? OperationType.Visa : OperationType.Cash)
+						sum = (int)((paymentItem.Sum > order.ResultSum ? order.ResultSum : paymentItem.Sum) * 100m),
+						type = paymentItem.Type.Kind == PaymentTypeKind.Card ? OperationType.Visa : OperationType.Cash
 					});
 				}
 			}
@@ -60,35 +58,24 @@ namespace Resto.Front.Api.FoodCardPlugin
 					IOrderProductItem orderProductItem = orderRootItem as IOrderProductItem;
 					if (orderProductItem != null)
 					{
-						List<OrderDetail> list2 = list;
-						Guid id = orderProductItem.Id;
-						list2.Add(OrderExtensions.CreateDetail(id.ToString(), orderProductItem.Product?.Name, orderProductItem.Amount, orderProductItem.Price, orderProductItem.ResultSum, orderProductItem.TaxPercent));
+						list.Add(CreateDetail(orderProductItem.Id.ToString(), orderProductItem.Product?.Name, orderProductItem.Amount, orderProductItem.Price, orderProductItem.ResultSum, orderProductItem.TaxPercent));
 					}
 					else
 					{
 						IOrderCompoundItem orderCompoundItem = orderRootItem as IOrderCompoundItem;
 						if (orderCompoundItem != null)
 						{
-							decimal num = (orderCompoundItem.PrimaryComponent?.ResultSum ?? 0m) + (orderCompoundItem.SecondaryComponent?.ResultSum ?? 0m);
-							string text = (orderCompoundItem.PrimaryComponent?.Product?.Name ?? orderCompoundItem.SecondaryComponent?.Product?.Name);
-							decimal? num2 = orderCompoundItem.PrimaryComponent?.TaxPercent;
-							string text2 = text;
-							decimal? num3 = num2 ?? orderCompoundItem.SecondaryComponent?.TaxPercent;
-							List<OrderDetail> list3 = list;
-							Guid id = orderCompoundItem.Id;
-							list3.Add(OrderExtensions.CreateDetail(id.ToString(), text2, orderCompoundItem.Amount, 0M, num, num3));
+							decimal compoundAmount = (orderCompoundItem.PrimaryComponent?.ResultSum ?? 0m) + (orderCompoundItem.SecondaryComponent?.ResultSum ?? 0m);
+							string compoundName = orderCompoundItem.PrimaryComponent?.Product?.Name ?? orderCompoundItem.SecondaryComponent?.Product?.Name;
+							decimal? compoundTax = orderCompoundItem.PrimaryComponent?.TaxPercent ?? orderCompoundItem.SecondaryComponent?.TaxPercent;
+							list.Add(CreateDetail(orderCompoundItem.Id.ToString(), compoundName, orderCompoundItem.Amount, 0M, compoundAmount, compoundTax));
 						}
 					}
 				}
 			}
 			if (list.Count == 0)
 			{
-				List<OrderDetail> list4 = list;
-				Guid id = order.Id;
-				string text3 = id.ToString();
-				string str = "Заказ ";
-				int num4 = order.Number;
-				list4.Add(OrderExtensions.CreateDetail(text3, str + num4.ToString(), 1M, order.ResultSum, order.ResultSum, null));
+				list.Add(CreateDetail(order.Id.ToString(), "Заказ " + order.Number, 1M, order.ResultSum, order.ResultSum, null));
 			}
 			return list;
 		}
@@ -103,19 +90,19 @@ namespace Resto.Front.Api.FoodCardPlugin
 			{
 				price = amount / quantity;
 			}
-			bool num = taxPercent == null || taxPercent.GetValueOrDefault() == 0m;
-			decimal num2 = taxPercent ?? 0m;
-			decimal vatAmount = num ? 0m : Math.Round(amount * num2 / (100 + num2), 2, MidpointRounding.AwayFromZero);
+			bool withoutVat = taxPercent == null || taxPercent == 0m;
+			decimal vatVolume = taxPercent ?? 0m;
+			decimal vatAmount = withoutVat ? 0m : Math.Round(amount * vatVolume / (100 + vatVolume), 2, MidpointRounding.AwayFromZero);
 			return new OrderDetail
 			{
 				id = id,
-				description = ((string.IsNullOrEmpty(name) ? "Товар" : name)),
+				description = string.IsNullOrEmpty(name) ? "Товар" : name,
 				quantity = quantity,
 				price = price,
 				amount = amount,
 				currency = "RUB",
-				withoutVat = num,
-				vatVolume = num2,
+				withoutVat = withoutVat,
+				vatVolume = vatVolume,
 				vatAmount = vatAmount
 			};
 		}

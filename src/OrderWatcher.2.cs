@@ -16,12 +16,12 @@ namespace Resto.Front.Api.FoodCardPlugin
 
 		public void OnCompleted()
 		{
-			_logger.Info("OnCompleted", "OnCompleted");
+			_logger.Info("OnCompleted");
 		}
 
 		public void OnError(Exception error)
 		{
-			_logger.Error("Error on order watcher", error, "OnError");
+			_logger.Error("Error on order watcher", error);
 		}
 
 		public void OnNext(IOrder value)
@@ -66,6 +66,6 @@ namespace Resto.Front.Api.FoodCardPlugin
 			}
 		}
 
-		private static readonly global::Resto.Front.Api.FoodCardPlugin.Logger.PluginLogger _logger = new global::Resto.Front.Api.FoodCardPlugin.Logger.PluginLogger("OrderWatcher");
+		private static readonly PluginLogger _logger = new PluginLogger("OrderWatcher");
 	}
 }
